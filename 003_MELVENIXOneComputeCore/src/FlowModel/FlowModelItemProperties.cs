@@ -1,0 +1,27 @@
+namespace MELVENIX.One.Compute.Core.FlowModel
+{
+    /// <summary>
+    /// Read-only snapshot of the identifying fields of a flow model item.
+    /// </summary>
+    public class FlowModelItemProperties : IFlowModelItem
+    {
+        public FlowModelItemProperties(string jobId, string id, string tag, string parentId, int batchNumber)
+        {
+            JobId = jobId;
+            Id = id;
+            Tag = tag;
+            ParentId = parentId;
+            BatchNumber = batchNumber;
+        }
+
+        public string JobId { get; }
+
+        public string Id { get; }
+
+        public string Tag { get; }
+
+        public string ParentId { get; }
+
+        public int BatchNumber { get; }
+    }
+}

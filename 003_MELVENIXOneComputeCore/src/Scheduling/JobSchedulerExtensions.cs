@@ -1,0 +1,36 @@
+using System.Threading;
+using System.Threading.Tasks;
+using MELVENIX.One.Compute.Core.FlowModel;
+
+namespace MELVENIX.One.Compute.Core.Scheduling;
+
+public static class JobSchedulerExtensions
+{
+	public static async Task<WorkStatus> SubmitJobAndWaitForTerminationAsync(this IJobScheduler jobScheduler, Job job)
+	{
+		return await SubmitJobAndWaitForTerminationAsync(jobScheduler, job, CancellationToken.None);
+	}
+
+	public static async Task<WorkStatus> SubmitJobAndWaitForTerminationAsync(this IJobScheduler jobScheduler, Job job, CancellationToken cancellationToken)
+	{
+		// Submits the job, then blocks until the monitor returned for it sees a terminal status.
+		var monitoredJob = await jobScheduler.SubmitJobAsync(job);
+		return await monitoredJob.AwaitJobTerminationAsync(cancellationToken);
+	}
+
+	public static async Task<WorkStatus> CancelJobAndWaitForTerminationAsync(this IJobScheduler jobScheduler, string jobId)
+	{
+		return await CancelJobAndWaitForTerminationAsync(jobScheduler, jobId, CancellationToken.None);
+	}
+
+	/// <summary>
+	/// This only monitors the job; no cancel request is sent here, so the job must be cancelled
+	/// elsewhere for this to return.
+	/// </summary>
+	public static async Task<WorkStatus> CancelJobAndWaitForTerminationAsync(this IJobScheduler jobScheduler, string jobId, CancellationToken cancellationToken)
+	{
+		// Returns when the job reaches a terminal status or the token is cancelled.
+		var monitoredJob = await jobScheduler.BeginMonitorJobAsync(jobId);
+		return await monitoredJob.AwaitJobTerminationAsync(cancellationToken);
+	}
+}

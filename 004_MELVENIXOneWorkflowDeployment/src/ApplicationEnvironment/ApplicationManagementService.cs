@@ -1,0 +1,98 @@
+using MELVENIX.One.Compute.ApplicationManagement;
+using MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment;
+using MELVENIX.One.Compute.Core.ApplicationInfo;
+using MELVENIX.One.Compute.Core.ServiceContracts;
+using System;
+using System.Threading.Tasks;
+
+namespace MELVENIX.One.Workflow.Deployment.ApplicationEnvironment
+{
+    public class ApplicationManagementService : LocalApplicationEnvironment, IApplicationManagementService
+    {
+        private readonly PackageManager packageManager;
+        private readonly ILogger logger;
+        private readonly string applicationRootDirectory;
+
+        /// <summary>
+        /// With AutoDeployment.None no package manager is made, so deploy and remove throw and
+        /// update checks report false. The registry is scanned synchronously before the constructor
+        /// returns.
+        /// </summary>
+        public ApplicationManagementService(AutoDeployment autoDeploymentOption, string applicationRootDirectory = null, ILogger logger = null)
+        {
+            this.logger = logger ?? new ConsoleLogger();
+            this.applicationRootDirectory = applicationRootDirectory;
+            if (autoDeploymentOption != AutoDeployment.None)
+            {
+                // Passes itself as the application environment, so the package manager's version
+                // checks see this registry.
+                packageManager = new PackageManager(this.logger, GetApplicationRepositoryUrl(autoDeploymentOption), this, applicationRootDirectory);
+            }
+            ScanDirectoryForApplicationManifestsAsync(applicationRootDirectory).GetAwaiter().GetResult();
+        }
+
+        public async Task<bool> IsUpdateAvailable(string applicationId)
+        {
+            if (packageManager == null) return false;
+            return await packageManager.UpdateIsAvailable(applicationId);
+        }
+
+        public async Task DeployApplication(string applicationId, string versionId = null)
+        {
+            if (packageManager == null) throw new InvalidOperationException("Auto-deployment is turned off. Unable to deploy application.");
+            var updateInfo = await packageManager.GetApplicationUpdateInfo(applicationId);
+            // Returns silently when the newest version is already installed or none exists.
+            if (updateInfo == null) return;
+
+            // An explicit version id only renames the local folder; the download still comes from
+            // the newest version's blob path.
+            var version = versionId ?? updateInfo.VersionId;
+            await logger.LogInformationAsync(nameof(ApplicationManagementService), $"Deploying version {version} of application {applicationId} to {updateInfo.DeploymentPath}...");
+            // The registry is rescanned after deployment so the new version becomes visible to
+            // later lookups.
+            await packageManager.DeployApplication(applicationId, version, updateInfo.DeploymentPath);
+            await ScanDirectoryForApplicationManifestsAsync(applicationRootDirectory);
+            await logger.LogInformationAsync(nameof(ApplicationManagementService), "Deployment finished and application registry updated.");
+        }
+
+        public async Task RemoveApplication(string applicationId, string versionId = null)
+        {
+            if (packageManager == null) throw new InvalidOperationException("Auto-deployment is turned off. Unable to remove application.");
+            var applicationVersion = GetApplicationVersionInfo(applicationId, versionId);
+            if (applicationVersion == null) return;
+            await logger.LogInformationAsync(nameof(ApplicationManagementService), $"Removing version {applicationVersion.VersionId} of application {applicationId}...");
+            // Rescans only when files were removed; the final message is logged either way.
+            if (packageManager.RemoveApplication(applicationId, versionId))
+                await ScanDirectoryForApplicationManifestsAsync(applicationRootDirectory);
+            await logger.LogInformationAsync(nameof(ApplicationManagementService), "Application removed and application registry updated.");
+        }
+
+        private static string GetApplicationRepositoryUrl(AutoDeployment autoDeploymentOption)
+        {
+            switch (autoDeploymentOption)
+            {
+                case AutoDeployment.Development:
+                    return "https://dev-packages.example/workerpackages";
+                case AutoDeployment.Test:
+                    return "https://test-packages.example/workerpackages";
+                case AutoDeployment.Release:
+                    return "https://release-packages.example/workerpackages";
+            }
+            // Reached for None or any unlisted value; an empty URL makes the Uri constructor in
+            // PackageManager throw.
+            return string.Empty;
+        }
+
+    }
+}
+
+namespace MELVENIX.One.Workflow.Deployment
+{
+    public enum AutoDeployment
+    {
+        None,
+        Development,
+        Test,
+        Release
+    }
+}
