@@ -2,6 +2,7 @@ using System;
 using System.IO;
 
 using MELVENIX.One.Compute.Core.Extensions;
+using MELVENIX.One.Compute.Core.ResourceLocation;
 
 using Path = System.IO.Path;
 

@@ -1,0 +1,9 @@
+namespace MELVENIX.One.Compute.Core.FlowModel
+{
+    /// <summary>
+    /// Storage details of a work item, as the platform client returns them.
+    /// </summary>
+    public class WorkItemStorageInfo
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace MELVENIX.One.Compute.Core.Scheduling
+{
+    public enum OsFamilies
+    {
+        Windows,
+        Linux
+    }
+}

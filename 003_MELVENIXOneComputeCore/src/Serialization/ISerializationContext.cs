@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+
+namespace MELVENIX.One.Compute.Core.Serialization
+{
+    public interface ISerializationContext
+    {
+        JsonSerializer GetJsonSerializer();
+    }
+}
