@@ -7,7 +7,6 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using System.Composition;
 using MELVENIX.One.Compute.Core;
-using MELVENIX.One.Compute.Core.Exceptions;
 using MELVENIX.One.Compute.Core.DataTransfer;
 using MELVENIX.One.Compute.Core.Worker;
 using MELVENIX.One.Compute.Core.ApplicationInfo;
@@ -81,7 +80,7 @@ namespace MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment
                 {
                     var manifest = JsonConvert.DeserializeObject<ApplicationManifest>(File.ReadAllText(file));
 
-                    if(manifest != null)
+                    if(manifest?.ApplicationId != null)
                     {
                         // The folder holding the manifest becomes the app's location, so
                         // ExecutablePath is taken as relative to it.

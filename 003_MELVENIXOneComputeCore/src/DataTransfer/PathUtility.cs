@@ -64,7 +64,7 @@ namespace MELVENIX.One.Compute.Core.DataTransfer
             try
             {
                 var uri = new Uri(path, UriKind.RelativeOrAbsolute);
-                return uri.IsAbsoluteUri;
+                return uri.IsAbsoluteUri || Path.IsPathFullyQualified(path);
             }
             catch (UriFormatException)
             {
