@@ -80,7 +80,7 @@ namespace MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment
                 {
                     var manifest = JsonConvert.DeserializeObject<ApplicationManifest>(File.ReadAllText(file));
 
-                    if(manifest?.ApplicationId != null)
+                    if(manifest != null)
                     {
                         // The folder holding the manifest becomes the app's location, so
                         // ExecutablePath is taken as relative to it.

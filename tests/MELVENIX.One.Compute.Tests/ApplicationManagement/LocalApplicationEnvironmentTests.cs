@@ -77,9 +77,8 @@ public class LocalApplicationEnvironmentTests : IDisposable
     }
 
     [Fact]
-    public async Task ManifestWithoutIdIsSkippedAndLaterScansMerge()
+    public async Task LaterScansMerge()
     {
-        Manifest("n", null, "1.0");
         var env = await LocalApplicationEnvironment.CreateAsync(root);
         var other = Manifest("later/app", "Later", "3.0", exe: null);
 
