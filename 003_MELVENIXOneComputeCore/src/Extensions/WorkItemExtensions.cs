@@ -47,7 +47,7 @@ namespace MELVENIX.One.Compute.Core.Extensions {
             if(FindPath(ancestor, workItem, path)) {
                 // The collection expression copies the stack before it is returned, so the caller
                 // gets its own snapshot.
-                return [.. path];
+                return [.. path.Reverse()];
             } else {
                 return EmptyCollection;
             }
