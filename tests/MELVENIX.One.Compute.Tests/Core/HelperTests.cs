@@ -31,7 +31,7 @@ public class HelperTests
     [Theory]
     [InlineData("", false)]
     [InlineData("relative/file", false)]
-    [InlineData("/tmp/file", false)] // Uri reads a rooted Unix path as relative
+    [InlineData("/tmp/file", true)]
     [InlineData("file:///tmp/file", true)]
     [InlineData("http://host/file", true)]
     public void IsAbsolutePathTellsAbsoluteFromRelative(string path, bool absolute)
@@ -43,6 +43,7 @@ public class HelperTests
     public void NormalizePathGivesLocalPathOfAbsolutePathsOnly()
     {
         Assert.Equal("/tmp/b/c", PathUtility.NormalizePath("file:///tmp/a/../b/c"));
+        Assert.Equal("/tmp/b", PathUtility.NormalizePath("/tmp/a/../b"));
         Assert.Throws<ArgumentException>(() => PathUtility.NormalizePath("relative/file"));
     }
 
