@@ -495,7 +495,7 @@ public class BlobStorageFileTransferService : IFileTransferService
             // attempt threw, it stays null and this line would throw.
             return new FileTransferResult(directoryAbsolutePath,
                 $"{GetLogPrefix()}BLOB directory '{directoryAbsolutePath}' transferred. {transferStatus!.NumberOfFilesTransferred} files transferred.",
-                WorkStatus.Complete);
+                WorkStatus.Completed);
         }
 
         FileTransferResult GetFileTransferFileFailedResult()
@@ -504,7 +504,7 @@ public class BlobStorageFileTransferService : IFileTransferService
 
             return new FileTransferResult(directoryAbsolutePath,
                 $"{GetLogPrefix()}BLOB directory '{directoryAbsolutePath}' failed to transfer after {MaxNumberOfUploadRetries} retries.",
-                WorkStatus.Failed);
+                WorkStatus.Faulted);
         }
     }
 
@@ -658,12 +658,12 @@ public class BlobStorageFileTransferService : IFileTransferService
 
         FileTransferResult GetCompleteFileTransferResult()
             => new FileTransferResult(filePath, GetLogPrefix() + "File '" + filePath + "' transferred.",
-                WorkStatus.Complete);
+                WorkStatus.Completed);
 
         FileTransferResult GetFileTransferFailedResult()
             => new FileTransferResult(filePath,
                 $"{GetLogPrefix()}File '{filePath}' failed to transfer after {MaxNumberOfUploadRetries} retries.",
-                WorkStatus.Failed);
+                WorkStatus.Faulted);
     }
 
     private void FileUploadedCallback(object sender, TransferEventArgs e)

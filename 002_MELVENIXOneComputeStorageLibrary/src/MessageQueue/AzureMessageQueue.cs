@@ -303,7 +303,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
                 Response<UpdateReceipt> response;
                 try
                 {
-                    response = await CloudQueue.UpdateMessageAsync(messageId, receipt, null, 
+                    response = await CloudQueue.UpdateMessageAsync(messageId, receipt, (string)null, 
                         TimeSpan.FromSeconds(MessageInvisibilityTimeSeconds));
                 }
                 catch (Exception ex)

@@ -95,7 +95,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
         }
 
         /// <inheritdoc />
-        public async Task<(IEnumerable<JobProperties> Jobs, string ContinuationToken)> GetJobPropertiesUsingTableFilterInSegmentsAsync(string tableFilter, string? continuationToken = null)
+        public async Task<(IEnumerable<JobProperties> jobProperties, string continuationToken)> GetJobPropertiesUsingTableFilterInSegmentsAsync(string tableFilter, string? continuationToken = null)
         {
             var result = await GetJobPropertiesEntitiesUsingTableFilterInSegmentsAsync(tableFilter, continuationToken);
             // Pass the returned token back to fetch the next page.
@@ -111,7 +111,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
         }
 
         ///<inheritdoc />
-        public async Task<(IEnumerable<JobProperties> Jobs, string ContinuationToken)> GetJobPropertiesForUserInSegmentsAsync(string userId, string? continuationToken = null)
+        public async Task<(IEnumerable<JobProperties> jobProperties, string continuationToken)> GetJobPropertiesForUserInSegmentsAsync(string userId, string? continuationToken = null)
         {
             var result = await GetJobPropertiesEntitiesForUserInSegmentsAsync(userId, continuationToken);
             return (result.Results.Select(entity => entity.Unwrap()), result.ContinuationToken);

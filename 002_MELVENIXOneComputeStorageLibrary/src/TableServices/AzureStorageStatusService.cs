@@ -3,7 +3,6 @@ using MELVENIX.One.Compute.Core.FlowModel;
 using MELVENIX.One.Compute.Core.JobStatus;
 using MELVENIX.One.Compute.Core.Scheduling;
 using MELVENIX.One.Compute.StorageLibrary.Azure.Account;
-using MELVENIX.One.Compute.StorageLibrary.Azure.QueueServices;
 using MELVENIX.One.Compute.StorageLibrary.Azure.Table;
 using MELVENIX.One.Compute.StorageLibrary.Azure.TableEntityAdapters;
 using MELVENIX.One.Compute.StorageLibrary.Entities;
@@ -14,7 +13,7 @@ using System.Linq;
 
 namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
 {
-    public class AzureStorageStatusService : StorageStatusService, IWorkItemStatusService
+    public class AzureStorageStatusService : StorageStatusService, IJobStatusPublisher, IWorkItemStatusService
     {
         readonly private AccountInfo jobStatusAccount;
         readonly private AccountInfo workItemStatusAccount;
@@ -61,7 +60,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
                 // in the same batch.
                 job.Work.Traverse((p, ch) =>
                 {
-                    var e = CreateWorkItemStatusEntity(job, p, ch).WithAdapter();
+                    var e = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, p, ch));
                     operation.Add(e);
                 });
                 if (job.JobControllerWork != null)
@@ -69,7 +68,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
                     var jbw = job.JobControllerWork;
                     // The controller work is passed as its own parent, so parent?.Id sets its
                     // ParentId to its own id.
-                    var jbwe = CreateWorkItemStatusEntity(job, jbw, jbw).WithAdapter();
+                    var jbwe = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, jbw, jbw));
                     operation.Add(jbwe);
                 }
                 // Work item rows are only written on commit; an exception before this point adds
@@ -100,7 +99,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
                     // current state, progress and message.
                     if (existingItems.ContainsKey(ch.Id)) return;
 
-                    var e = CreateWorkItemStatusEntity(job, p, ch).WithAdapter();
+                    var e = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, p, ch));
                     operation.Add(e);
                     ++newItemCount;
                 });
@@ -109,7 +108,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
                 if (job.JobControllerWork != null && !existingItems.ContainsKey(job.JobControllerWork.Id)) // Should never happen, but just in case
                 {
                     var jbw = job.JobControllerWork;
-                    var jbwe = CreateWorkItemStatusEntity(job, jbw, jbw).WithAdapter();
+                    var jbwe = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, jbw, jbw));
                     operation.Add(jbwe);
                     ++newItemCount;
                 }
@@ -134,7 +133,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             }
 
             var q = workItemStatusAzureStorageTable.GetPartition(job.JobId);
-            var wis = workItemStatusAzureStorageTable.ExecuteQuery(q).AsList();
+            var wis = workItemStatusAzureStorageTable.ExecuteQuery(q).ToList();
             // The delete is skipped when the job partition holds no rows.
             if (!wis.Any()) return; // Nothing to delete
             workItemStatusAzureStorageTable.Delete(wis);
@@ -317,7 +316,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             using var operation = workItemStatusAzureStorageTable.BeginTransaction();
             work.Traverse((parent, child) =>
             {
-                var e = CreateWorkItemStatusEntity(job, parent, child).WithAdapter();
+                var e = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, parent, child));
                 operation.Add(e);
             });
             operation.Commit();
@@ -355,7 +354,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             if (jobStatusAzureStorageTable == null) throw new InvalidOperationException("Not configured to access job status.");
             var initEntity = new JobStatusEntity(job);
             initEntity.UpdateState(WorkStatus.Queued);
-            var entity = initEntity.WithAdapter();
+            var entity = new JobStatusToAzureStorageTableEntityAdapter(initEntity);
             jobStatusAzureStorageTable.Add(entity);
         }
 
