@@ -5,5 +5,6 @@ namespace MELVENIX.One.Compute.Core.EnvironmentVariables {
         /// </summary>
         public const string OneComputeStorageConnectionString = nameof(OneComputeStorageConnectionString);
         public const string GlobalStorageConnectionString = nameof(GlobalStorageConnectionString);
+        public const string OneComputeApplicationRepositoryUrl = nameof(OneComputeApplicationRepositoryUrl);
     }
 }

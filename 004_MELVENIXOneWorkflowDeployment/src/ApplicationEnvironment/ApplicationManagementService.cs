@@ -1,6 +1,7 @@
 using MELVENIX.One.Compute.ApplicationManagement;
 using MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment;
 using MELVENIX.One.Compute.Core.ApplicationInfo;
+using MELVENIX.One.Compute.Core.EnvironmentVariables;
 using MELVENIX.One.Compute.Core.ServiceContracts;
 using System;
 using System.Threading.Tasks;
@@ -69,6 +70,9 @@ namespace MELVENIX.One.Workflow.Deployment.ApplicationEnvironment
 
         private static string GetApplicationRepositoryUrl(AutoDeployment autoDeploymentOption)
         {
+            // A set OneComputeApplicationRepositoryUrl points every option but None at that repository.
+            var repositoryUrl = Environment.GetEnvironmentVariable(EnvironmentVariablesNames.OneComputeApplicationRepositoryUrl);
+            if (autoDeploymentOption != AutoDeployment.None && !string.IsNullOrEmpty(repositoryUrl)) return repositoryUrl;
             switch (autoDeploymentOption)
             {
                 case AutoDeployment.Development:
