@@ -650,7 +650,7 @@ public class BlobStorageFileTransferService : IFileTransferService
         {
             Log(
                 $"Failed to upload single file '{filePath}' -> '{blob.Uri.AbsolutePath}' after {MaxNumberOfUploadRetries} tries.");
-            var failedE = new TransferEventArgs(blob, filePath);
+            var failedE = new TransferEventArgs(filePath, blob);
             InvokeThreadSafeEvent(null, failedE, FileFailed);
         }
 
