@@ -16,4 +16,10 @@ for port in 10000 10001 10002; do
     for _ in $(seq 50); do (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.2; done
 done
 export OneComputeStorageConnectionString=UseDevelopmentStorage=true
-dotnet test OneCompute.sln "$@"
+out=$(mktemp)
+dotnet test OneCompute.sln "$@" | tee "$out"
+rc=${PIPESTATUS[0]}
+# The plain closing line: "N passed, N failed".
+sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 passed, \1 failed/p' "$out"
+rm -f "$out"
+exit "$rc"

@@ -11,8 +11,15 @@ using Xunit;
 
 namespace MELVENIX.One.Compute.Tests.Azure;
 
-public class FileTransferTests
+public class FileTransferTests : IDisposable
 {
+    private readonly string tempRoot = Path.Combine(Path.GetTempPath(), "ft-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(tempRoot)) Directory.Delete(tempRoot, true);
+    }
+
     private static readonly string[] AllFiles = ["a.txt", "b.log", "sub/c.txt", "sub/deep/d.txt"];
 
     // An account SAS on the container URI: Azurite refuses Exists() with a container-level SAS.
@@ -35,9 +42,9 @@ public class FileTransferTests
         return (container, container.Uri + sas);
     }
 
-    private static string NewFolder(params string[] files)
+    private string NewFolder(params string[] files)
     {
-        string root = Path.Combine(Path.GetTempPath(), "ft-" + Guid.NewGuid().ToString("N"));
+        string root = Path.Combine(tempRoot, Guid.NewGuid().ToString("N"));
         foreach (string file in files)
         {
             string path = Path.Combine(root, file);
