@@ -95,9 +95,10 @@ namespace MELVENIX.One.Workflow.Deployment
 
         public async Task<bool> UpdateIsAvailable(string applicationId)
         {
-            // Each folder name must parse as a Version or this throws; with no versions Max is
-            // null and the lookup gets a null version.
+            // Each folder name must parse as a Version or this throws; with no versions there is
+            // no update.
             var latestVersion = (await ListApplicationVersions(applicationId)).Select(v => new Version(v)).Max();
+            if (latestVersion == null) return false;
             var localVersion = localApplicationEnvironment.GetApplicationVersionInfo(applicationId, latestVersion?.ToString());
             // True only when the newest repository version is not installed locally.
             return localVersion == null;

@@ -121,8 +121,10 @@ namespace MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment
             else
             {
                 // Lookups are immutable, so existing entries are flattened, merged with the new
-                // ones and rebuilt. Scanning the same folder twice keeps duplicate entries.
-                var applicationListAll = Applications.SelectMany(g => g).ToList();
+                // ones and rebuilt. Entries from the scanned folder are replaced by the new ones.
+                var scannedDirectory = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                var applicationListAll = Applications.SelectMany(g => g)
+                    .Where(avi => !(avi.DeploymentPath + Path.DirectorySeparatorChar).StartsWith(scannedDirectory, StringComparison.Ordinal)).ToList();
                 applicationListAll.AddRange(applicationList);
 
                 Applications = applicationListAll.ToLookup(avi => avi.ApplicationId.ToLower());

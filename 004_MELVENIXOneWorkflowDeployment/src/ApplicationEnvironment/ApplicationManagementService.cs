@@ -45,13 +45,13 @@ namespace MELVENIX.One.Workflow.Deployment.ApplicationEnvironment
             // Returns silently when the newest version is already installed or none exists.
             if (updateInfo == null) return;
 
-            // An explicit version id only renames the local folder; the download still comes from
-            // the newest version's blob path.
+            // An explicit version id is downloaded from its own blob folder.
             var version = versionId ?? updateInfo.VersionId;
-            await logger.LogInformationAsync(nameof(ApplicationManagementService), $"Deploying version {version} of application {applicationId} to {updateInfo.DeploymentPath}...");
+            var deploymentPath = versionId == null ? updateInfo.DeploymentPath : $"{packageManager.GetApplicationReference(applicationId)}/{versionId}";
+            await logger.LogInformationAsync(nameof(ApplicationManagementService), $"Deploying version {version} of application {applicationId} to {deploymentPath}...");
             // The registry is rescanned after deployment so the new version becomes visible to
             // later lookups.
-            await packageManager.DeployApplication(applicationId, version, updateInfo.DeploymentPath);
+            await packageManager.DeployApplication(applicationId, version, deploymentPath);
             await ScanDirectoryForApplicationManifestsAsync(applicationRootDirectory);
             await logger.LogInformationAsync(nameof(ApplicationManagementService), "Deployment finished and application registry updated.");
         }

@@ -77,9 +77,10 @@ public class LocalApplicationEnvironmentTests : IDisposable
     }
 
     [Fact]
-    public async Task LaterScansMerge()
+    public async Task LaterScansMergeAndARescanReplacesWhatCameFromItsFolder()
     {
-        var env = await LocalApplicationEnvironment.CreateAsync(root);
+        Manifest("first/app", "First", "1.0");
+        var env = await LocalApplicationEnvironment.CreateAsync(Path.Combine(root, "first"));
         var other = Manifest("later/app", "Later", "3.0", exe: null);
 
         await env.ScanDirectoryForApplicationManifestsAsync(Path.Combine(root, "later"));
@@ -87,5 +88,13 @@ public class LocalApplicationEnvironmentTests : IDisposable
         var later = env.GetApplicationVersionInfo("later");
         Assert.Equal(other, later!.DeploymentPath);
         Assert.Null(later.ExecutablePath);
+
+        Directory.Delete(other, true);
+        Manifest("later/next", "Later", "2.0");
+        await env.ScanDirectoryForApplicationManifestsAsync(Path.Combine(root, "later"));
+
+        Assert.Null(env.GetApplicationVersionInfo("later", "3.0"));
+        Assert.Equal("2.0", env.GetApplicationVersionInfo("later")!.VersionId);
+        Assert.NotNull(env.GetApplicationVersionInfo("first"));
     }
 }

@@ -99,6 +99,7 @@ public class PackageManagerTests : IDisposable
         Assert.False(await manager.UpdateIsAvailable("alpha"));
         Assert.Null(await manager.GetApplicationUpdateInfo("alpha"));
         Assert.Null(await manager.GetApplicationUpdateInfo("unknown"));
+        Assert.False(await manager.UpdateIsAvailable("unknown"));
     }
 
     [Fact]
@@ -155,28 +156,30 @@ public class ApplicationManagementServiceTests : IDisposable
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task DeployDownloadsAndUnpacksTheNewestPackageThenTheSignatureCheckRefusesIt(bool withManifest)
+    [InlineData(true, null)]
+    [InlineData(false, null)]
+    [InlineData(true, "1.0.0")]
+    public async Task DeployDownloadsAndUnpacksTheNewestOrGivenPackageThenTheSignatureCheckRefusesIt(bool withManifest, string? versionId)
     {
         repo.Upload("alpha", "1.0.0");
         repo.Upload("alpha", "1.1.0", withManifest);
         var service = new ApplicationManagementService(AutoDeployment.Test, repo.Root);
         Exception? refusal = null;
+        var (version, other) = versionId == null ? ("1.1.0", "1.0.0") : ("1.0.0", "1.1.0");
 
         var (output, error) = await CaptureConsole(async () =>
-            refusal = await Record.ExceptionAsync(() => service.DeployApplication("alpha")));
+            refusal = await Record.ExceptionAsync(() => service.DeployApplication("alpha", versionId)));
 
         // With a manifest the check gets as far as the unpacked executable's signature, which Linux cannot read;
         // without one it stops at the missing manifest. Either way the download and unpacking ran first.
         if (withManifest) Assert.IsType<System.Security.Cryptography.CryptographicException>(refusal);
         else Assert.Contains("contains no manifest", refusal!.Message);
-        Assert.Contains($"INFO: Deploying version 1.1.0 of application alpha to {repo.Platform}/alpha/1.1.0...", output);
-        Assert.Contains($"Download succeeded. '/devstoreaccount1/{repo.Container.Name}/{repo.Platform}/alpha/1.1.0/alpha.ocp' -> '{Path.Combine(repo.Root, "alpha", "1.1.0", "alpha.ocp")}'", output);
-        Assert.DoesNotContain("1.0.0/alpha.ocp", output);
-        Assert.Contains("The alpha/1.1.0 package is invalid.", error);
-        Assert.False(Directory.Exists(Path.Combine(repo.Root, "alpha", "1.1.0")));
-        Assert.False(Directory.Exists(Path.Combine(repo.Root, "alpha", "1.0.0")));
+        Assert.Contains($"INFO: Deploying version {version} of application alpha to {repo.Platform}/alpha/{version}...", output);
+        Assert.Contains($"Download succeeded. '/devstoreaccount1/{repo.Container.Name}/{repo.Platform}/alpha/{version}/alpha.ocp' -> '{Path.Combine(repo.Root, "alpha", version, "alpha.ocp")}'", output);
+        Assert.DoesNotContain($"{other}/alpha.ocp", output);
+        Assert.Contains($"The alpha/{version} package is invalid.", error);
+        Assert.False(Directory.Exists(Path.Combine(repo.Root, "alpha", version)));
+        Assert.False(Directory.Exists(Path.Combine(repo.Root, "alpha", other)));
     }
 
     [Fact]
@@ -190,6 +193,7 @@ public class ApplicationManagementServiceTests : IDisposable
         var (output, _) = await CaptureConsole(() => service.RemoveApplication("gamma", "2.0.0"));
 
         Assert.False(Directory.Exists(folder));
+        Assert.Null(service.GetApplicationVersionInfo("gamma", "2.0.0"));
         Assert.NotNull(service.GetApplicationVersionInfo("delta"));
         Assert.Contains("INFO: Removing version 2.0.0 of application gamma...", output);
         Assert.Contains("INFO: Application removed and application registry updated.", output);
