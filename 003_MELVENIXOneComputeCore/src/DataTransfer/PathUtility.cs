@@ -37,13 +37,12 @@ namespace MELVENIX.One.Compute.Core.DataTransfer
                 return true;
             }
             Uri baseUri = new Uri(basePath);
+            if (!baseUri.ToString().EndsWith("/"))
+            {
+                baseUri = baseUri.Append("/");
+            }
             if (baseUri.IsBaseOf(uri))
             {
-                if (!baseUri.ToString().EndsWith("/"))
-                {
-                    baseUri = baseUri.Append("/");
-                }
-
                 var relativeUri = baseUri.MakeRelativeUri(uri).ToString();
                 relativePath = relativeUri;
                 return true;

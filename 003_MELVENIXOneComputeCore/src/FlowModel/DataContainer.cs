@@ -83,9 +83,9 @@ namespace MELVENIX.One.Compute.Core.FlowModel
                 }
             );
 
-            // The stored type name and the requested type are used only for version 0 content;
-            // current content relies on the type names embedded in the JSON.
-            if (Version == 0 && !string.IsNullOrEmpty(ContentType)) {
+            // The stored type name and the requested type are used for content of every version;
+            // without a stored type, the type names embedded in the JSON decide.
+            if (!string.IsNullOrEmpty(ContentType)) {
                 var jTokenType = Type.GetType(ContentType);
                 // The stored type is preferred when it fits the requested type, so a subclass is
                 // not cut down to its base type.

@@ -59,11 +59,10 @@ namespace MELVENIX.One.Compute.Core.FlowModel
 
         public IEnumerable<WorkUnit> GetInitialWorkUnits()
         {
-            // A unit is initial when it has no dependencies or its own id is missing from the
-            // table; dependency targets themselves are not looked up.
+            // A unit is initial when none of its dependencies is a unit of this graph.
             return workUnitTable is not null
                 ? workUnitTable
-                    .Where(kvp => kvp.Value.Dependencies is null || (!kvp.Value.Dependencies.Any() || GetWorkUnit(kvp.Key) is null))
+                    .Where(kvp => kvp.Value.Dependencies is null || kvp.Value.Dependencies.All(d => GetWorkUnit(d) is null))
                     .Select(kvp => kvp.Value)
                 : Array.Empty<WorkUnit>();
         }

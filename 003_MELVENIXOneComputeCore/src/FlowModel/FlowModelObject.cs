@@ -33,13 +33,11 @@ namespace MELVENIX.One.Compute.Core.FlowModel
         public IPropertyContainer Properties { get; private set; }
 
         /// <summary>
-        /// Properties as deflate-compressed JSON, built lazily and cached.
+        /// Properties as deflate-compressed JSON, built from the current properties on each read.
         /// </summary>
         public byte[] PropertiesContent
         {
-            // The cache is not cleared when properties change through the indexer, so a value read
-            // earlier can be stale.
-            get => propertiesContent ??= GetWorkItemPropertiesAsContent();
+            get => GetWorkItemPropertiesAsContent();
 
             set
             {
@@ -98,12 +96,12 @@ namespace MELVENIX.One.Compute.Core.FlowModel
 
         private string ExtractWorkItemPropertiesAsJson()
         {
-            // Reads through the property getter, so when nothing is cached it compresses the
-            // current properties first.
-            if (PropertiesContent is null)
+            // Reads the bytes that were set; when none were, it compresses the current properties.
+            var content = propertiesContent ?? PropertiesContent;
+            if (content is null)
                 return string.Empty;
 
-            using var memoryStream = new MemoryStream(PropertiesContent);
+            using var memoryStream = new MemoryStream(content);
             using var deflateStream = new DeflateStream(memoryStream, CompressionMode.Decompress);
             using var streamReader = new StreamReader(deflateStream);
             return streamReader.ReadToEnd();

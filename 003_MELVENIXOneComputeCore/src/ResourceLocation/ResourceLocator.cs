@@ -18,7 +18,7 @@ public class ResourceLocator : IResourceLocator
             throw new ArgumentException($"{workspaceResourceUri} is not a valid workspace resource reference.");
 
         // An empty host means the resource lives in the home repository.
-        if (string.IsNullOrEmpty(repositoryId)) return new Uri(homeUri, relativePath);
+        if (string.IsNullOrEmpty(repositoryId)) return WorkspaceResource.Append(homeUri, relativePath);
 
         // Stored lowercased
         var repositoryIdLower = repositoryId!.ToLower();

@@ -24,13 +24,13 @@ public static class JobSchedulerExtensions
 	}
 
 	/// <summary>
-	/// This only monitors the job; no cancel request is sent here, so the job must be cancelled
-	/// elsewhere for this to return.
+	/// Asks the scheduler to cancel the job, then waits for its terminal status.
 	/// </summary>
 	public static async Task<WorkStatus> CancelJobAndWaitForTerminationAsync(this IJobScheduler jobScheduler, string jobId, CancellationToken cancellationToken)
 	{
 		// Returns when the job reaches a terminal status or the token is cancelled.
 		var monitoredJob = await jobScheduler.BeginMonitorJobAsync(jobId);
+		await jobScheduler.CancelJobAsync(jobId);
 		return await monitoredJob.AwaitJobTerminationAsync(cancellationToken);
 	}
 }

@@ -27,8 +27,8 @@ public static class PerformanceHelper
 	/// </param>
 	public static string GetFormattedElapsedTime(TimeSpan elapsed, bool showMilliseconds = false)
 	{
-		// Hours are taken without days, so 26 hours shows as "02:00:00".
-		string formattedElapsedTime = $"{elapsed.Hours:00}:{elapsed.Minutes:00}:{elapsed.Seconds:00}";
+		// Whole days count as hours, so 26 hours shows as "26:00:00".
+		string formattedElapsedTime = $"{(int)elapsed.TotalHours:00}:{elapsed.Minutes:00}:{elapsed.Seconds:00}";
 		if (showMilliseconds)
 		{
 			formattedElapsedTime += $".{elapsed.Milliseconds:000}";

@@ -21,9 +21,8 @@ namespace MELVENIX.One.Compute.StorageLibrary.Logging
         /// <param name="logFileName">The file name of the log.</param>
         public FileLogger(string logFileName = FileLogger.DefaultLogFile)
         {
-            // File.OpenWrite does not truncate, so a shorter new log overwrites the start of an
-            // older file and leaves its tail.
-            var logFile = File.OpenWrite(logFileName);
+            // File.Create truncates, so an older file's content is replaced by the new log.
+            var logFile = File.Create(logFileName);
             this.logWriter = new StreamWriter(logFile);
         }
 

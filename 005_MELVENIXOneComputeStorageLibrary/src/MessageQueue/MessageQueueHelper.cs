@@ -26,10 +26,10 @@ namespace MELVENIX.One.Compute.StorageLibrary.MessageQueue
             // "Work--Queue" with job "-1-" gives "work-queue-1".
             completedMessageQueueName = Regex.Replace(completedMessageQueueName, "[-]+", "-");
             completedMessageQueueName = completedMessageQueueName.TrimStart('-');
-            completedMessageQueueName = completedMessageQueueName.TrimEnd('-');
-            // The name is capped at 63 characters, and only after trimming, so a trailing dash can
-            // survive the cut.
+            // The name is capped at 63 characters before the trailing dashes are trimmed, so the
+            // cut cannot leave one.
             completedMessageQueueName = completedMessageQueueName.Substring(0, Math.Min(completedMessageQueueName.Length, 63));
+            completedMessageQueueName = completedMessageQueueName.TrimEnd('-');
 
             // If the job id is not a guid, fix it to also be valid
             if (completedMessageQueueName.Length < 3)

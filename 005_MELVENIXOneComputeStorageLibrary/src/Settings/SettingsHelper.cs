@@ -99,10 +99,8 @@ namespace MELVENIX.One.Compute.StorageLibrary.Settings
                             value = v;
                         }
 
-                        // The property name is always used here, never the attribute's
-                        // VariableName, so a setting with a custom VariableName is emitted under a
-                        // name the environment loader would not look up.
-                        result.Append($" /{propertyInfo.Name}={value}");
+                        // The attribute's VariableName wins over the property name, as in the loaders.
+                        result.Append($" /{(string.IsNullOrEmpty(attribute.VariableName) ? propertyInfo.Name : attribute.VariableName)}={value}");
                     }
                 }
             }
@@ -128,7 +126,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Settings
                     {
                         // Unlike ToCommandLine, no quoting is applied: each element is a separate
                         // argument, so spaces need no escaping.
-                        result.Add($"/{propertyInfo.Name}={value}");
+                        result.Add($"/{(string.IsNullOrEmpty(attribute.VariableName) ? propertyInfo.Name : attribute.VariableName)}={value}");
                     }
                 }
             }

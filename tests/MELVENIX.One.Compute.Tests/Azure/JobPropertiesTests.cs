@@ -46,8 +46,11 @@ public class JobPropertiesTests
         Assert.Null(await service.GetWorkItemProperties(job.JobId, "missing"));
 
         saved.Name = "renamed";
+        saved["Color"] = "blue";
+        saved.Properties.Add("Shape", "round");
         await service.UpdateJobPropertiesAsync(saved);
-        Assert.Equal("renamed", (await service.GetJobPropertiesForUserAsync(job.UserId)).Single().Name);
+        var updated = (await service.GetJobPropertiesForUserAsync(job.UserId)).Single();
+        Assert.Equal(("renamed", "blue", "round"), (updated.Name, updated["Color"], updated["Shape"]));
         var filter = TableFilter.Partition(job.UserId).And(TableFilter.Equal("Name", "renamed")).Filter;
         Assert.Equal(job.JobId, (await service.GetJobPropertiesUsingTableFilterAsync(filter)).Single().JobId);
         Assert.Empty(await service.GetJobPropertiesUsingTableFilterAsync(TableFilter.Partition(job.UserId).And(TableFilter.Equal("Name", "o'neil")).Filter));

@@ -68,11 +68,13 @@ public class FlowModelTests
         var a = new WorkUnit { Id = "a" };
         var b = new WorkUnit { Id = "b", Dependencies = ["a", "missing"] };
         var c = new WorkUnit { Id = "c", Dependencies = ["a"] };
-        var graph = new FlowGraph(a, b, c);
+        var d = new WorkUnit { Id = "d", Dependencies = ["missing"] };
+        var graph = new FlowGraph(a, b, c, d);
 
         Assert.Same(a, b.GetDependencies().Single());
         Assert.Equal(new[] { b, c }, graph.GetDependents(a));
         Assert.Null(graph.GetWorkUnit("missing"));
+        Assert.Equal(new[] { a, d }, graph.GetInitialWorkUnits());
         Assert.Empty(new FlowGraph().GetInitialWorkUnits());
         Assert.Throws<ArgumentException>(() => new FlowGraph(new WorkUnit { Id = "d" }, new WorkUnit { Id = "d" }));
     }
@@ -102,6 +104,8 @@ public class FlowModelTests
         Assert.Equal(("app", "1.0"), read!.GetApplications<PackagedApplicationReference>().Select(p => (p.ApplicationPackageId, p.Version)).Single());
         Assert.Null(copy.Get<Job>());
         Assert.Null(new DataContainer(null).Get<DeploymentModel>());
+        var list = JsonConvert.DeserializeObject<DataContainer>(JsonConvert.SerializeObject(new DataContainer(new List<double> { 1.5 })))!;
+        Assert.Equal([1.5], list.Get<List<double>>()!);
     }
 
     [Fact]
@@ -114,15 +118,6 @@ public class FlowModelTests
         Assert.Equal("blue", copy["colour"]);
         Assert.Equal(["colour", "size"], copy.Properties.Select(p => p.Name));
         Assert.Null(copy["absent"]);
-    }
-
-    [Fact]
-    public void PropertiesContentIsCachedUntilReplaced()
-    {
-        var unit = new WorkUnit { ["k"] = "old" };
-        var before = unit.PropertiesContent;
-        unit["k"] = "new";
-        Assert.Same(before, unit.PropertiesContent);
     }
 
     [Fact]

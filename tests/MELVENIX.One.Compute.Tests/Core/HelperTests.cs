@@ -26,6 +26,7 @@ public class HelperTests
     {
         Assert.False(PathUtility.TryMakeRelativePath("http://host/base/", "http://other/x", out var relative));
         Assert.Equal("", relative);
+        Assert.False(PathUtility.TryMakeRelativePath("https://h/c/ws", "https://h/c/ws-other/a.txt", out _));
     }
 
     [Theory]
@@ -104,8 +105,8 @@ public class HelperTests
     public void PerformanceHelperFormatsElapsedTime()
     {
         var elapsed = new TimeSpan(1, 2, 3, 4, 5);
-        Assert.Equal("02:03:04", PerformanceHelper.GetFormattedElapsedTime(elapsed));
-        Assert.Equal("02:03:04.005", PerformanceHelper.GetFormattedElapsedTime(elapsed, true));
+        Assert.Equal("26:03:04", PerformanceHelper.GetFormattedElapsedTime(elapsed));
+        Assert.Equal("26:03:04.005", PerformanceHelper.GetFormattedElapsedTime(elapsed, true));
         Assert.Equal("00:00:00", PerformanceHelper.GetFormattedElapsedTime(new Stopwatch()));
         Assert.Matches(@"^Physical memory used: \d+ MB \(peak: \d+ MB\), paged memory used: \d+ MB \(peak: \d+ MB\)$",
             PerformanceHelper.GenerateProcessMemoryConsumptionMessage());

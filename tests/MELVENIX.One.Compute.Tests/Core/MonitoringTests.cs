@@ -85,7 +85,7 @@ public class MonitoringTests
     }
 
     [Fact]
-    public async Task CancelJobAndWaitOnlyMonitors()
+    public async Task CancelJobAndWaitCancelsThenReturnsTerminalStatus()
     {
         var monitor = Substitute.For<IJobMonitor>();
         monitor.AwaitJobTerminationAsync(Arg.Any<CancellationToken>()).Returns(WorkStatus.Completed);
@@ -93,7 +93,7 @@ public class MonitoringTests
         scheduler.BeginMonitorJobAsync("j").Returns(monitor);
 
         Assert.Equal(WorkStatus.Completed, await scheduler.CancelJobAndWaitForTerminationAsync("j"));
-        await scheduler.DidNotReceive().CancelJobAsync(Arg.Any<string>());
+        await scheduler.Received(1).CancelJobAsync("j");
     }
 
     [Theory]

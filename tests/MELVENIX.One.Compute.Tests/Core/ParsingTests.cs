@@ -118,6 +118,7 @@ public class ParsingTests
         locator.RegisterRepository("Store", "http://store/container");
 
         Assert.Equal("http://home/root/a/b.txt", locator.LocateResource(WorkspaceResource.CreateWorkspaceResourceUri("a/b.txt")).ToString());
+        Assert.Equal("file:///tmp/ws/data/in.txt", new ResourceLocator("file:///tmp/ws").LocateResource(WorkspaceResource.CreateWorkspaceResourceUri("data/in.txt")).ToString());
         Assert.Equal("http://store/container/a.txt", locator.LocateResource(new Uri("wri://STORE/a.txt")).ToString());
         Assert.Equal("http://store/container/a.txt", locator.LocateResource(WorkspaceResource.CreateWorkspaceResourceUri("a.txt", "store")).ToString());
     }

@@ -1,6 +1,8 @@
 using MELVENIX.One.Compute.Core.FlowModel;
+using MELVENIX.One.Compute.Core.Serialization;
 using MELVENIX.One.Compute.Core.ServiceContracts;
 using MELVENIX.One.Compute.Core.Worker;
+using Newtonsoft.Json;
 using NSubstitute;
 using Xunit;
 
@@ -20,6 +22,13 @@ public class DoublingWorker : WorkerBase<Numbers, Numbers>
     }
 }
 
+public class PlainJsonDoublingWorker : DoublingWorker, ISerializationContext
+{
+    protected override ISerializationContext GetSerializationContext() => this;
+
+    public JsonSerializer GetJsonSerializer() => new();
+}
+
 public class WorkerTests
 {
     [Fact]
@@ -28,6 +37,15 @@ public class WorkerTests
         var unit = new WorkUnit { Input = new DataContainer(new Numbers { Value = 21 }) };
         var output = await new DoublingWorker().ExecuteAsync(null!, unit, []);
         Assert.Equal(42, Assert.IsType<Numbers>(output).Value);
+    }
+
+    [Fact]
+    public async Task InputWrittenByTheWorkersSerializerIsReadBackAfterAJsonRoundTrip()
+    {
+        var worker = new PlainJsonDoublingWorker();
+        var unit = new WorkUnit { Input = new DataContainer(new Numbers { Value = 21 }, worker) };
+        var copy = JsonConvert.DeserializeObject<WorkUnit>(JsonConvert.SerializeObject(unit))!;
+        Assert.Equal(42, Assert.IsType<Numbers>(await worker.ExecuteAsync(null!, copy, [])).Value);
     }
 
     public static TheoryData<DataContainer?> WrongInputs => new() { null, new DataContainer("text"), new DataContainer(null) };

@@ -20,6 +20,7 @@ public class LoggingTests
         {
             Console.SetOut(output);
             Console.SetError(error);
+            File.WriteAllLines(file, Enumerable.Repeat(new string('o', 80), 20));
             using (var logger = new FileLogger(file))
             {
                 logger.LogError("src", "e1");

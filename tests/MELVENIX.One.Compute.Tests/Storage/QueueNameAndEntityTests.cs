@@ -13,7 +13,7 @@ public class QueueNameAndEntityTests
     [InlineData("Work--Queue", "-1-", "work-queue-1")]
     [InlineData("Jobs", "AB_c 12!", "jobs-abc12")]
     [InlineData("queue", "0123456789012345678901234567890123456789012345678901234567890123", "queue-012345678901234567890123456789012345678901234567890123456")]
-    [InlineData("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", "x", "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa-")]
+    [InlineData("aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", "abc", "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa")]
     public void JobQueueNameIsCleanedAndCapped(string queue, string jobId, string expected)
     {
         Assert.Equal(expected, MessageQueueHelper.GetJobMessageQueueName(queue, jobId));

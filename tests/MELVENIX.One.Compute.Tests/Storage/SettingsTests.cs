@@ -62,8 +62,14 @@ public class SettingsTests
         Assert.Contains(" /JobId=\"j1\" ", escaped);
     }
 
+    private class RateSettings
+    {
+        [ApplicationSetting("solver-rate")]
+        public double Rate { get; set; }
+    }
+
     [Fact]
-    public void SettingsArrayRoundTripsThroughFromCommandLine()
+    public void SettingsArrayAndCommandLineRoundTripThroughFromCommandLine()
     {
         var settings = new FlowModelWorkerSettings { JobId = "j1", Application = "my app", BatchNumber = 5, LaunchDebugger = true, MaxLogLevel = 1 };
 
@@ -72,6 +78,9 @@ public class SettingsTests
 
         Assert.Contains("/Application=my app", array);
         Assert.Equal(("j1", "my app", 5, true, 1), (back.JobId, back.Application, back.BatchNumber, back.LaunchDebugger, back.MaxLogLevel));
+        var rate = new RateSettings { Rate = 2.5 };
+        Assert.Equal(2.5, SettingsHelper.FromCommandLine<RateSettings>(SettingsHelper.ToSettingsArray(rate)).Rate);
+        Assert.Equal(2.5, SettingsHelper.FromCommandLine<RateSettings>(SettingsHelper.ToCommandLine(rate).Split(' ', StringSplitOptions.RemoveEmptyEntries)).Rate);
     }
 
     [Fact]
