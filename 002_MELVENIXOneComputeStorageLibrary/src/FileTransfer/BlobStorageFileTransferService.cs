@@ -144,8 +144,8 @@ public class BlobStorageFileTransferService : IFileTransferService
                 string.IsNullOrEmpty(relativeDestinationFolder) ? string.Empty : relativeDestinationFolder;
 
             // Blob names are built by plain concatenation, so the folder must end with '/'; an
-            // empty folder becomes "/".
-            if (!destinationFolder.EndsWith("/"))
+            // empty folder stays empty, so the blobs go to the container's top level.
+            if (destinationFolder.Length > 0 && !destinationFolder.EndsWith("/"))
             {
                 destinationFolder += '/';
             }
@@ -295,6 +295,10 @@ public class BlobStorageFileTransferService : IFileTransferService
             if (includedFiles != null && includedFiles.Any())
             {
                 matcher.AddIncludePatterns(includedFiles);
+            }
+            else
+            {
+                matcher.AddInclude("**/*"); // Default to all files, as on upload
             }
 
             if (excludedFiles != null && excludedFiles.Length > 0)
@@ -447,7 +451,7 @@ public class BlobStorageFileTransferService : IFileTransferService
                         }
 
                         // The entry is removed before the download; if the download or validation
-                        // fails again, the callbacks put it back under the same key.
+                        // fails again, it is put back under the same key after the tries.
                         SingleFileTransfersToRetry.TryRemove(destPath, out _);
 
                         await TransferManager.DownloadAsync(sourceBlob, destPath, null,
@@ -461,6 +465,11 @@ public class BlobStorageFileTransferService : IFileTransferService
                         transferContext = CreateSingleDownloadContext(transferContext.LastCheckpoint);
                         await WaitBeforeRetryTransferAsync();
                     }
+                }
+
+                if (FailedFileTransfers.TryRemove(destPath, out sourceBlob))
+                {
+                    SingleFileTransfersToRetry[destPath] = sourceBlob;
                 }
 
                 // Returning as soon as the set is empty ends all remaining rounds once every file
@@ -491,8 +500,12 @@ public class BlobStorageFileTransferService : IFileTransferService
         {
             string directoryAbsolutePath = blobDirectoryRef.Uri.AbsolutePath;
 
-            // transferStatus is set whenever the directory download completed; if every directory
-            // attempt threw, it stays null and this line would throw.
+            // transferStatus stays null when every directory attempt threw; the directory then failed.
+            if (transferStatus == null)
+            {
+                return GetFileTransferFileFailedResult();
+            }
+
             return new FileTransferResult(directoryAbsolutePath,
                 $"{GetLogPrefix()}BLOB directory '{directoryAbsolutePath}' transferred. {transferStatus!.NumberOfFilesTransferred} files transferred.",
                 WorkStatus.Completed);
@@ -595,7 +608,7 @@ public class BlobStorageFileTransferService : IFileTransferService
             SingleFileTransfersToRetry[filePath] = blob;
         }
 
-        if (SingleFileTransfersToRetry.IsEmpty)
+        if (!SingleFileTransfersToRetry.ContainsKey(filePath))
         {
             return GetCompleteFileTransferResult();
         }
@@ -637,7 +650,12 @@ public class BlobStorageFileTransferService : IFileTransferService
                     }
                 }
 
-                if (SingleFileTransfersToRetry.IsEmpty)
+                if (FailedFileTransfers.TryRemove(filePath, out blob))
+                {
+                    SingleFileTransfersToRetry[filePath] = blob;
+                }
+
+                if (!SingleFileTransfersToRetry.ContainsKey(filePath))
                 {
                     return GetCompleteFileTransferResult();
                 }
@@ -746,7 +764,7 @@ public class BlobStorageFileTransferService : IFileTransferService
         Log("File upload failed, so will be retried. " + transferFromToString + ". Error message:" +
             e.Exception.Message);
         // Failures are only recorded here; the retry loops in UploadFileAsync move them into
-        // SingleFileTransfersToRetry after the first attempt ends.
+        // SingleFileTransfersToRetry after each attempt or round ends.
         this.FailedFileTransfers[sourcePath] = destBlob;
     }
 

@@ -115,6 +115,20 @@ public class FileTransferTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task AnEmptyFolderIsTheContainerRoot()
+    {
+        var (container, url) = NewContainer();
+        var service = FastService();
+        string target = NewFolder();
+
+        await service.UploadFilesAsync([Upload(NewFolder(AllFiles), url, "")]);
+        await service.DownloadFilesAsync([Download(url, "", target)]);
+
+        Assert.Equal(AllFiles, BlobNames(container));
+        Assert.Equal(AllFiles, LocalFiles(target));
+    }
+
     [Theory]
     [InlineData(new[] { "**/*.txt" }, null, new[] { "a.txt", "sub/c.txt", "sub/deep/d.txt" })]
     [InlineData(null, new[] { "sub/**" }, new[] { "a.txt", "b.log" })]
@@ -142,9 +156,9 @@ public class FileTransferTests : IDisposable
         ]);
 
         Assert.Equal(AllFiles, LocalFiles(all));
-        // "*.txt" does not match "in/a.txt", and exclude patterns alone leave the matcher without includes.
+        // "*.txt" does not match "in/a.txt"; exclude patterns alone select all other files.
         Assert.Empty(LocalFiles(shortPattern));
-        Assert.Empty(LocalFiles(excludeOnly));
+        Assert.Equal(["a.txt", "sub/c.txt", "sub/deep/d.txt"], LocalFiles(excludeOnly));
     }
 
     [Fact]
@@ -211,6 +225,39 @@ public class FileTransferTests : IDisposable
         Assert.Equal(0, transferred);
         var args = Assert.Single(failed);
         Assert.IsType<CloudBlockBlob>(upload ? args.Destination : args.Source);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task TransfersThatFailEveryRoundFault(bool upload)
+    {
+        var (container, url) = NewContainer();
+        string source = NewFolder("a.txt"), target = NewFolder("a.txt/x");
+        var service = FastService();
+        await service.UploadFilesAsync([Upload(source, url, "in")]);
+        var failed = new List<DataTransferEventArgs>();
+        service.FileFailed += (_, e) => failed.Add(e);
+        if (upload) container.Delete();
+
+        // Uploads go to a container that is gone; downloads meet a folder where a.txt belongs.
+        var results = upload
+            ? await service.UploadFilesAsync([Upload(source, url, "in")])
+            : await service.DownloadFilesAsync([Download(url, "in", target)]);
+
+        Assert.Equal(WorkStatus.Faulted, Assert.Single(results).TransferStatus);
+        Assert.Single(failed);
+    }
+
+    [Fact]
+    public async Task DownloadFromAMissingContainerFaults()
+    {
+        var (container, url) = NewContainer();
+        container.Delete();
+
+        var results = await FastService().DownloadFilesAsync([Download(url, "in", NewFolder())]);
+
+        Assert.Equal(WorkStatus.Faulted, Assert.Single(results).TransferStatus);
     }
 
     [Fact]
