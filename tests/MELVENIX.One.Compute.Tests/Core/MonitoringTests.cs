@@ -34,6 +34,8 @@ public class MonitoringTests
         monitor.BeginMonitorJob("j", CancellationToken.None);
 
         Assert.Equal(WorkStatus.Completed, await Await(monitor));
+        // The wait ends on the terminal status event; the last progress event is raised just after it.
+        SpinWait.SpinUntil(() => jobProgress.Count == 2, 5000);
         Assert.Equal([0.5], itemProgress);
         Assert.Equal([WorkStatus.Completed], itemStatus);
         Assert.Equal([0.5, 1.0], jobProgress);
