@@ -482,11 +482,12 @@ public class BlobStorageFileTransferService : IFileTransferService
         }
 
         // Anything still queued has used up every round; each such file is reported once through
-        // FileFailed.
+        // FileFailed and taken off the queue, so later transfers of this instance do not retry it.
         foreach (KeyValuePair<string, CloudBlockBlob> failedFile in SingleFileTransfersToRetry)
         {
             string destPath = failedFile.Key;
             CloudBlockBlob sourceBlob = failedFile.Value;
+            SingleFileTransfersToRetry.TryRemove(destPath, out _);
 
             Log(
                 $"Failed to download single file '{sourceBlob.Uri.AbsolutePath}' -> '{destPath}' after {MaxNumberOfUploadRetries} tries.");

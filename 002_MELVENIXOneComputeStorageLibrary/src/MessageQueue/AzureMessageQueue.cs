@@ -31,6 +31,10 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
         private readonly ConcurrentDictionary<string, string> messageReceipts =
             new ConcurrentDictionary<string, string>();
 
+        // Updates and deletes each take a receipt and an update replaces it, so they run one at a
+        // time: a delete never uses a receipt that an update in flight is about to invalidate.
+        private readonly SemaphoreSlim receiptLock = new SemaphoreSlim(1, 1);
+
         private CancellationTokenSource processMessagesTokenSource;
         private Task maintainMessageInvisibilityTask;
 
@@ -169,14 +173,15 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
             // DeleteMessageAsync, which both look it up by message id and skip the call when it is
             // absent.
             UpdateReceipt(message);
+
+            // If this update throws, the message is not yet in CurrentMessages, so the maintenance
+            // loop leaves it alone and it reappears when its visibility timeout ends; the
+            // exception reaches the caller because it is outside the try below.
+            await SetMessageInvisibilityAsync(message).ConfigureAwait(false);
             lock (CurrentMessages)
             {
                 CurrentMessages.Add(message);
             }
-
-            // If this update throws, the message stays in CurrentMessages and its receipt stays
-            // stored, and the exception reaches the caller because it is outside the try below.
-            await SetMessageInvisibilityAsync(message).ConfigureAwait(false);
 
             try
             {
@@ -223,9 +228,9 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
                 return;
             }
 
-            if (CurrentMessages.Contains(message))
+            lock (CurrentMessages)
             {
-                lock (CurrentMessages)
+                if (CurrentMessages.Contains(message))
                 {
                     CurrentMessages.Remove(message);
                 }
@@ -250,9 +255,9 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
             Task logger = Logger.LogErrorAsync(LoggingSource, error);
 
             QueueMessage queueMessage = MessagesInProcess[jobMessage];
-            if (CurrentMessages.Contains(queueMessage))
+            lock (CurrentMessages)
             {
-                lock (CurrentMessages)
+                if (CurrentMessages.Contains(queueMessage))
                 {
                     CurrentMessages.Remove(queueMessage);
                 }
@@ -295,66 +300,83 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
         {
             string messageId = message.MessageId;
 
-            // first we get the message's receipt
-            if (messageReceipts.TryGetValue(messageId, out string receipt))
+            await receiptLock.WaitAsync().ConfigureAwait(false);
+            try
             {
-                // now we can "update" it at the Azure Storage Queue
-                string queueName = CloudQueue.Name;
-                Response<UpdateReceipt> response;
-                try
+                // first we get the message's receipt
+                if (messageReceipts.TryGetValue(messageId, out string receipt))
                 {
-                    response = await CloudQueue.UpdateMessageAsync(messageId, receipt, (string)null, 
-                        TimeSpan.FromSeconds(MessageInvisibilityTimeSeconds));
-                }
-                catch (Exception ex)
-                {
-                    var errorMessage = $"Updating message ({messageId}) in queue ({queueName}) failed";
-                    await Logger.LogErrorAsync(LoggingSource, $"{errorMessage}: {ex.Message}").ConfigureAwait(false);
-                    throw new InvalidOperationException(errorMessage, ex);
-                }
+                    // now we can "update" it at the Azure Storage Queue
+                    string queueName = CloudQueue.Name;
+                    Response<UpdateReceipt> response;
+                    try
+                    {
+                        response = await CloudQueue.UpdateMessageAsync(messageId, receipt, (string)null, 
+                            TimeSpan.FromSeconds(MessageInvisibilityTimeSeconds));
+                    }
+                    catch (Exception ex)
+                    {
+                        var errorMessage = $"Updating message ({messageId}) in queue ({queueName}) failed";
+                        await Logger.LogErrorAsync(LoggingSource, $"{errorMessage}: {ex.Message}").ConfigureAwait(false);
+                        throw new InvalidOperationException(errorMessage, ex);
+                    }
 
-                // Each update returns a new pop receipt; the old one becomes invalid, so it must
-                // replace the stored one before the next update or delete.
-                UpdateReceipt updatedReceipt = response.Value;
+                    // Each update returns a new pop receipt; the old one becomes invalid, so it must
+                    // replace the stored one before the next update or delete.
+                    UpdateReceipt updatedReceipt = response.Value;
 
-                if (updatedReceipt is null)
-                {
-                    await Logger.LogWarningAsync(
-                        LoggingSource,
-                        $"Message ({messageId}) in queue '{queueName}' could not be updated, so update of receipt was skipped...").ConfigureAwait(false);
+                    if (updatedReceipt is null)
+                    {
+                        await Logger.LogWarningAsync(
+                            LoggingSource,
+                            $"Message ({messageId}) in queue '{queueName}' could not be updated, so update of receipt was skipped...").ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        UpdateReceipt(messageId, updatedReceipt.PopReceipt);
+                    }
                 }
                 else
                 {
-                    UpdateReceipt(messageId, updatedReceipt.PopReceipt);
+                    await Logger.LogWarningAsync(
+                        LoggingSource,
+                        $"Message ({messageId}) receipt could not be located, so update (of visibility) was skipped...").ConfigureAwait(false);
                 }
             }
-            else
+            finally
             {
-                await Logger.LogWarningAsync(
-                    LoggingSource,
-                    $"Message ({messageId}) receipt could not be located, so update (of visibility) was skipped...").ConfigureAwait(false);
+                receiptLock.Release();
             }
         }
 
         protected async Task<Response> DeleteMessageAsync(QueueMessage message)
         {
-            // we need the message receipt to remove the message from the queue
-            if (messageReceipts.TryGetValue(message.MessageId, out string receipt))
+            await receiptLock.WaitAsync().ConfigureAwait(false);
+            try
             {
-                // The stored receipt is dropped before the delete call, so a failed delete cannot
-                // be retried through this method.
-                DeleteReceipt(message.MessageId);
-                await Logger.LogInformationAsync(LoggingSource, $"Message ({message.MessageId}) deleted from queue");
-                return await CloudQueue.DeleteMessageAsync(message.MessageId, receipt);
+                // we need the message receipt to remove the message from the queue
+                if (messageReceipts.TryGetValue(message.MessageId, out string receipt))
+                {
+                    // The stored receipt is dropped only after the delete call succeeds, so a failed
+                    // delete can be retried through this method.
+                    await Logger.LogInformationAsync(LoggingSource, $"Message ({message.MessageId}) deleted from queue");
+                    Response response = await CloudQueue.DeleteMessageAsync(message.MessageId, receipt);
+                    DeleteReceipt(message.MessageId);
+                    return response;
+                }
+
+                await Logger.LogWarningAsync(
+                    LoggingSource,
+                    $"Message ({message.MessageId}) receipt could not be located, so deletion was skipped...").ConfigureAwait(false);
+
+                // A null response means nothing was deleted; callers awaiting it in Task.WhenAll are
+                // not affected.
+                return null;
             }
-
-            await Logger.LogWarningAsync(
-                LoggingSource,
-                $"Message ({message.MessageId}) receipt could not be located, so deletion was skipped...").ConfigureAwait(false);
-
-            // A null response means nothing was deleted; callers awaiting it in Task.WhenAll are
-            // not affected.
-            return null;
+            finally
+            {
+                receiptLock.Release();
+            }
         }
 
         /// <summary>

@@ -5,10 +5,9 @@ using System.Data.Services.Common;
 namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableEntityAdapters
 {
     /// <summary>
-    /// ParentId and BatchNumber are declared as extra key members next to PartitionKey and RowKey
-    /// for the data service client.
+    /// The row's key is PartitionKey and RowKey; ParentId and BatchNumber are plain properties.
     /// </summary>
-    [DataServiceKey("PartitionKey", "RowKey", "ParentId", "BatchNumber")]
+    [DataServiceKey("PartitionKey", "RowKey")]
     public class FlowModelItemToAzureStorageTableEntityAdapter : PocoToAzureStorageTableEntityAdapter<FlowModelItemEntity>
     {
         public string JobId

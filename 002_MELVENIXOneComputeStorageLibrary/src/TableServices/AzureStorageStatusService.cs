@@ -1,4 +1,5 @@
 using Azure;
+using MELVENIX.One.Compute.Core.Extensions;
 using MELVENIX.One.Compute.Core.FlowModel;
 using MELVENIX.One.Compute.Core.JobStatus;
 using MELVENIX.One.Compute.Core.Scheduling;
@@ -224,9 +225,9 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             rec.Message = jobInfo.Message;
             rec.TotalComputeSeconds = jobInfo.TotalComputeSeconds;
             rec.DebitedComputeSeconds = jobInfo.DebitedComputeSeconds;
-            // A CompletionTime left at DateTime.MinValue is replaced by the current UTC time, so
-            // every status update stamps a completion time even while the job is still running.
-            rec.CompletionTime = jobInfo.CompletionTime > DateTime.MinValue ? jobInfo.CompletionTime : DateTime.UtcNow; // Completed or terminated (canceled, faulted) time
+            // A CompletionTime left at DateTime.MinValue is replaced by the current UTC time once the
+            // job has ended; while it runs, the stored time is kept.
+            rec.CompletionTime = jobInfo.CompletionTime > DateTime.MinValue ? jobInfo.CompletionTime : jobInfo.Status.IsTerminal() ? DateTime.UtcNow : rec.CompletionTime; // Completed or terminated (aborted, faulted) time
 
             jobStatusAzureStorageTable.Update(rec); // Note: may fail due to update of other instances using parallel processing
         }

@@ -36,8 +36,8 @@ namespace MELVENIX.One.Compute.Core.Extensions
             jobInfo.Progress = progress ;
             jobInfo.Status = status;
             jobInfo.Message = message;
-            // CompletionTime is stamped on every update, not only on terminal states.
-            jobInfo.CompletionTime = DateTime.UtcNow;
+            // CompletionTime is stamped only when the job has ended.
+            if (status.IsTerminal()) jobInfo.CompletionTime = DateTime.UtcNow;
 
             (statusService as IJobStatusPublisher)?.UpdateJobStatus(jobInfo);
         }
@@ -50,7 +50,7 @@ namespace MELVENIX.One.Compute.Core.Extensions
             var jobInfo = statusService.GetJobStatus(job.JobId) ?? new JobInfo(job);
 
             jobInfo.Message = message;
-            jobInfo.CompletionTime = DateTime.UtcNow;
+            if (jobInfo.Status.IsTerminal()) jobInfo.CompletionTime = DateTime.UtcNow;
 
             (statusService as IJobStatusPublisher)?.UpdateJobStatus(jobInfo);
         }
@@ -66,7 +66,7 @@ namespace MELVENIX.One.Compute.Core.Extensions
             jobInfo.Message = message;
             jobInfo.Progress = progress;
             jobInfo.Status = status;
-            jobInfo.CompletionTime = DateTime.UtcNow;
+            if (status.IsTerminal()) jobInfo.CompletionTime = DateTime.UtcNow;
 
             (statusService as IJobStatusPublisher)?.UpdateJobStatus(jobInfo);
         }

@@ -247,6 +247,12 @@ public class FileTransferTests : IDisposable
 
         Assert.Equal(WorkStatus.Faulted, Assert.Single(results).TransferStatus);
         Assert.Single(failed);
+        // The file given up on is not tried again by the instance's next transfer.
+        var next = upload
+            ? await service.UploadFilesAsync([Upload(source, NewContainer().Url, "in")])
+            : await service.DownloadFilesAsync([Download(url, "in", NewFolder())]);
+        Assert.Equal(WorkStatus.Completed, Assert.Single(next).TransferStatus);
+        Assert.Single(failed);
     }
 
     [Fact]

@@ -55,6 +55,43 @@ public class MessageQueueTests
         Assert.False(Raw(name + "-fail").Exists().Value);
     }
 
+    /// <summary>Shows what the queue holds and refreshes a message's visibility as its maintenance loop does.</summary>
+    public class Probe(string name, ILogger logger) : AzureMessageQueue<Note>(Storage, name, logger)
+    {
+        public int Held => CurrentMessages.Count;
+
+        public Task RefreshVisibility(Note note) => SetMessageInvisibilityAsync(MessagesInProcess[note]);
+    }
+
+    [Fact]
+    public async Task MessageWhoseFirstVisibilityUpdateFailsIsNotHeld()
+    {
+        using var queue = new Probe(NewName(), logger);
+        await queue.SendMessage(new Note { Text = "one" });
+        queue.MessageInvisibilityTimeSeconds = -1; // the service refuses the update
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => queue.GetMessage());
+
+        Assert.Equal(0, queue.Held);
+        queue.DeleteQueue();
+    }
+
+    [Fact]
+    public async Task CompleteDuringAVisibilityRefreshDeletesTheMessage()
+    {
+        string name = NewName();
+        using var queue = new Probe(name, logger);
+        await queue.SendMessage(new Note { Text = "one" });
+        Note note = (await queue.GetMessage())!;
+
+        Task refresh = queue.RefreshVisibility(note);
+        await queue.CompleteMessage(note);
+        await refresh;
+
+        Assert.Equal(0, (await Raw(name).GetPropertiesAsync()).Value.ApproximateMessagesCount);
+        queue.DeleteQueue();
+    }
+
     [Fact]
     public async Task PeekingMoreThan32IsRefused()
     {

@@ -45,14 +45,19 @@ public class StatusServiceTests
     [Fact]
     public void JobStatusExtensionsUpdateTheJobRow()
     {
-        var (service, _, job, _) = CreatedJob();
+        var (service, publisher, job, _) = CreatedJob();
 
+        // A running job keeps the completion time its row started with; the end stamps it.
+        publisher.UpdateJobStatus(new JobInfo(job) { Status = WorkStatus.Executing });
+        Assert.True(Unfinished(service.GetJobStatus(job)));
         service.UpdateJobStatus(job, WorkStatus.Executing, 0.5, "running");
         Assert.Equal((WorkStatus.Executing, 0.5, "running"), Read(service.GetJobStatus(job.JobId)));
         service.UpdateJobStatusMessage(job, "half");
         Assert.Equal((WorkStatus.Executing, 0.5, "half"), Read(service.GetJobStatus(job)));
+        Assert.True(Unfinished(service.GetJobStatus(job)));
         service.UpdateJobStatus(job.JobId, WorkStatus.Completed, 1.0, "done");
         Assert.Equal((WorkStatus.Completed, 1.0, "done"), Read(service.GetJobs(job.UserId).Single()));
+        Assert.False(Unfinished(service.GetJobStatus(job)));
 
         Assert.Throws<ArgumentException>(() => service.UpdateJobStatus("no-such-" + Guid.NewGuid(), WorkStatus.Completed, 1.0));
         // The publisher refuses to update a job that has no row.
@@ -60,6 +65,7 @@ public class StatusServiceTests
         Assert.Throws<ArgumentException>(() => ((IJobStatusPublisher)service).UpdateJobStatus(new JobInfo(stranger)));
 
         static (WorkStatus, double, string) Read(JobInfo i) => (i.Status, i.Progress, i.Message);
+        static bool Unfinished(JobInfo i) => i.CompletionTime == i.StartTime;
     }
 
     [Fact]
