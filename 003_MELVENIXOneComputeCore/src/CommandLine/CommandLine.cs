@@ -13,8 +13,8 @@ namespace MELVENIX.One.Compute.Core.CommandLine {
         public CommandLine(IEnumerable<string> arguments) {
             Parameters = new Dictionary<string,string>();
             // Split into at most three parts: an empty prefix part, the name, and the rest after
-            // the first '=' or ':'.
-            var splitter = new Regex(@"^-{1,2}|^/|=|:", RegexOptions.IgnoreCase);
+            // the first '=' or ':'; an argument without a prefix is a value and is not split.
+            var splitter = new Regex(@"^-{1,2}|^/|(?<=^(?:-{1,2}|/)[^=:]*)[=:]", RegexOptions.IgnoreCase);
             // Strips one optional surrounding quote from each end of a value.
             var remover = new Regex(@"^['""]?(.*?)['""]?$", RegexOptions.IgnoreCase);
             string currentParameter = null;

@@ -8,6 +8,7 @@ public class JobMonitor : IJobMonitor
 {
 	private readonly IOneComputePlatformClient platformClient;
 	private readonly ManualResetEvent jobTerminationEvent;
+	private readonly HashSet<(string, WorkStatus)> reportedWorkItemStatuses = new();
 
 	private WorkStatus jobStatus = WorkStatus.None;
 
@@ -37,13 +38,13 @@ public class JobMonitor : IJobMonitor
 		// Returns at once if a terminal status has already been seen.
 		if (jobStatus.IsTerminal()) return jobStatus;
 
-		// Blocks the calling thread, checking cancellation every second; the await after the loop
-		// does not make the wait asynchronous.
+		// Waits without holding the calling thread, checking termination and cancellation every
+		// 100 milliseconds.
 		do
 		{
-		} while (!cancellationToken.IsCancellationRequested && !jobTerminationEvent.WaitOne(1000));
+			await Task.Delay(100, CancellationToken.None);
+		} while (!cancellationToken.IsCancellationRequested && !jobTerminationEvent.WaitOne(0));
 
-		await Task.CompletedTask;
 		return jobStatus;
 	}
 
@@ -96,9 +97,16 @@ public class JobMonitor : IJobMonitor
 				var globalStatus = jobInfo.Status;
 				var jobIsTerminated = globalStatus.IsTerminal();
 
-				// An exception from this request is caught by the outer catch, which stops
-				// monitoring.
-				var workUnitInfos = await workItemInfosTask;
+				// A failed work item request is treated like a missing result and retried after
+				// the sleep.
+				IEnumerable<FlowModel.WorkItemInfo>? workUnitInfos = null;
+				try
+				{
+					workUnitInfos = await workItemInfosTask;
+				}
+				catch (Exception)
+				{
+				}
 
 				if (workUnitInfos is null)
 				{
@@ -129,13 +137,17 @@ public class JobMonitor : IJobMonitor
 	{
 		foreach (var workItemInfo in workItemInfos)
 		{
-			// Terminal work items get a status event when someone listens; otherwise a progress
-			// event is sent, including for terminal items that have no status subscriber.
+			// Terminal work items get a status event when someone listens, once for each terminal
+			// status; otherwise a progress event is sent, including for terminal items that have
+			// no status subscriber.
 			if (workItemInfo.Status.IsTerminal() && WorkItemStatusChanged is not null)
 			{
-				WorkItemStatusChanged(platformClient,
-					WorkItemEventArgs.CreateStatusChangedEvent(workItemInfo.JobId, workItemInfo.Id, workItemInfo.Status, workItemInfo.Message)
-				);
+				if (reportedWorkItemStatuses.Add((workItemInfo.Id, workItemInfo.Status)))
+				{
+					WorkItemStatusChanged(platformClient,
+						WorkItemEventArgs.CreateStatusChangedEvent(workItemInfo.JobId, workItemInfo.Id, workItemInfo.Status, workItemInfo.Message)
+					);
+				}
 			}
 			else
 			{

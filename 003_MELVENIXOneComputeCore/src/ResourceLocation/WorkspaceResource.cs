@@ -35,7 +35,8 @@ public static class WorkspaceResource
     public static bool TryParse(this Uri workspaceResourceUri, out string? repositoryId,
         out string? relativePath)
     {
-        return TryParse(workspaceResourceUri.ToString(), out repositoryId, out relativePath);
+        // OriginalString keeps escaped characters, which ToString would unescape.
+        return TryParse(workspaceResourceUri.OriginalString, out repositoryId, out relativePath);
     }
 
     public static Uri Append(this Uri uri, string relativePath)
@@ -43,14 +44,14 @@ public static class WorkspaceResource
         var uriString = uri.ToString();
         if (uriString.Last() != '/') uriString += "/";
 
-        // An empty relativePath throws IndexOutOfRangeException in First.
+        // An empty relativePath has no first character and leaves the URI as it is.
         uriString += First(relativePath) == '/' ? relativePath.TrimStart('/') : relativePath;
         return new Uri(uriString);
     }
 
     private static char First(this string s)
     {
-        return s[0];
+        return s.Length > 0 ? s[0] : '\0';
     }
 
     private static char Last(this string s)

@@ -28,9 +28,17 @@ public static class JobSchedulerExtensions
 	/// </summary>
 	public static async Task<WorkStatus> CancelJobAndWaitForTerminationAsync(this IJobScheduler jobScheduler, string jobId, CancellationToken cancellationToken)
 	{
-		// Returns when the job reaches a terminal status or the token is cancelled.
+		// Returns when the job reaches a terminal status or the token is cancelled; the monitoring
+		// begun here is ended either way.
 		var monitoredJob = await jobScheduler.BeginMonitorJobAsync(jobId);
-		await jobScheduler.CancelJobAsync(jobId);
-		return await monitoredJob.AwaitJobTerminationAsync(cancellationToken);
+		try
+		{
+			await jobScheduler.CancelJobAsync(jobId);
+			return await monitoredJob.AwaitJobTerminationAsync(cancellationToken);
+		}
+		finally
+		{
+			await jobScheduler.EndMonitorJobAsync(jobId);
+		}
 	}
 }

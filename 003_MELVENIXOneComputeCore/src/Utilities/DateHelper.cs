@@ -109,8 +109,8 @@ public static class DateHelper
 	public static string GetIsoDate(DateTime dateTime, bool includeTime = false)
 	{
 		var format = includeTime ? IsoDateFormatFull : IsoDateFormatDateOnly;
-		// No culture is passed, so the current culture's calendar and digits apply; the "Z" suffix
+		// The invariant culture keeps the Gregorian calendar and fixed separators; the "Z" suffix
 		// is added even when the value is not UTC.
-		return dateTime.ToString(format);
+		return dateTime.ToString(format, CultureInfo.InvariantCulture);
 	}
 }

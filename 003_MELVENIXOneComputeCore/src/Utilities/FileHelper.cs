@@ -121,9 +121,7 @@ public static class FileHelper
 		}
 		catch (Exception ex)
 		{
-			// Only the inner exception is logged, which is often null, so the log line may carry
-			// no detail.
-			Log($"{nameof(GetLocalFileCheckSum)} {ex.InnerException}");
+			Log($"{nameof(GetLocalFileCheckSum)} {ex}");
 			// Failure gives an empty string, not null, even though the return type allows null.
 			return string.Empty;
 		}
@@ -142,7 +140,7 @@ public static class FileHelper
 		}
 		catch (Exception ex)
 		{
-			Log($"{nameof(GetLocalFileLength)} {ex.InnerException}");
+			Log($"{nameof(GetLocalFileLength)} {ex}");
 			// Returns -1 on any failure, including a missing file.
 			return -1;
 		}

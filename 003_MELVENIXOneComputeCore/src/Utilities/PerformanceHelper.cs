@@ -44,7 +44,7 @@ public static class PerformanceHelper
 	/// <returns></returns>
 	public static string GenerateProcessMemoryConsumptionMessage()
 	{
-		Process? proc = Process.GetCurrentProcess();
+		using Process? proc = Process.GetCurrentProcess();
 		string? workingSetString = ReadableBytes(proc.WorkingSet64);
 		string? peakWorkingSetString = ReadableBytes(proc.PeakWorkingSet64);
 		string? pagedMemorySizeString = ReadableBytes(proc.PagedMemorySize64);

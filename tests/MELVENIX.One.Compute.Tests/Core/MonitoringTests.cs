@@ -18,16 +18,17 @@ public class MonitoringTests
     {
         var client = Substitute.For<IOneComputePlatformClient>();
         client.GetJobStatusAsync("j").Returns(Info(WorkStatus.Executing, 0.5), Info(WorkStatus.Completed, 1));
+        var done = new WorkItemInfo { JobId = "j", Id = "b", Status = WorkStatus.Completed, Progress = 1 };
         client.GetWorkItemInfoAsync("j").Returns(
-            [new WorkItemInfo { JobId = "j", Id = "a", Status = WorkStatus.Executing, Progress = 0.5 }],
-            [new WorkItemInfo { JobId = "j", Id = "a", Status = WorkStatus.Completed, Progress = 1 }]);
+            [new WorkItemInfo { JobId = "j", Id = "a", Status = WorkStatus.Executing, Progress = 0.5 }, done],
+            [new WorkItemInfo { JobId = "j", Id = "a", Status = WorkStatus.Completed, Progress = 1 }, done]);
         var monitor = new JobMonitor(0, client);
         var itemProgress = new List<double>();
-        var itemStatus = new List<WorkStatus>();
+        var itemStatus = new List<(string, WorkStatus)>();
         var jobProgress = new List<double>();
         var jobStatus = new List<WorkStatus>();
         monitor.WorkItemProgressChanged += (s, e) => { Assert.Same(client, s); itemProgress.Add(e.Progress); };
-        monitor.WorkItemStatusChanged += (_, e) => itemStatus.Add(e.WorkStatus);
+        monitor.WorkItemStatusChanged += (_, e) => itemStatus.Add((e.WorkItemId, e.WorkStatus));
         monitor.JobProgressChanged += (_, e) => jobProgress.Add(e.Progress);
         monitor.JobStatusChanged += (_, e) => jobStatus.Add(e.WorkStatus);
 
@@ -37,18 +38,20 @@ public class MonitoringTests
         // The wait ends on the terminal status event; the last progress event is raised just after it.
         SpinWait.SpinUntil(() => jobProgress.Count == 2, 5000);
         Assert.Equal([0.5], itemProgress);
-        Assert.Equal([WorkStatus.Completed], itemStatus);
+        // Each finished item is reported once, not again on later polls.
+        Assert.Equal([("b", WorkStatus.Completed), ("a", WorkStatus.Completed)], itemStatus);
         Assert.Equal([0.5, 1.0], jobProgress);
         Assert.Equal([WorkStatus.Completed], jobStatus);
         Assert.Equal(WorkStatus.Completed, await monitor.AwaitJobTerminationAsync());
     }
 
     [Fact]
-    public async Task FailedStatusRequestIsRetriedAndTerminalItemWithoutStatusListenerReportsProgress()
+    public async Task FailedStatusRequestsAreRetriedAndTerminalItemWithoutStatusListenerReportsProgress()
     {
         var client = Substitute.For<IOneComputePlatformClient>();
-        client.GetJobStatusAsync("j").Returns(Task.FromException<JobInfo>(new TimeoutException()), Task.FromResult(Info(WorkStatus.Faulted, 1)));
-        client.GetWorkItemInfoAsync("j").Returns([new WorkItemInfo { Id = "a", Status = WorkStatus.Faulted, Progress = 0.3 }]);
+        client.GetJobStatusAsync("j").Returns(Task.FromException<JobInfo>(new TimeoutException()), Task.FromResult(Info(WorkStatus.Executing, 0.5)), Task.FromResult(Info(WorkStatus.Faulted, 1)));
+        IEnumerable<WorkItemInfo> items = [new WorkItemInfo { Id = "a", Status = WorkStatus.Faulted, Progress = 0.3 }];
+        client.GetWorkItemInfoAsync("j").Returns(Task.FromResult(items), Task.FromException<IEnumerable<WorkItemInfo>>(new TimeoutException()), Task.FromResult(items));
         var monitor = new JobMonitor(0, client);
         var progress = new List<(WorkStatus, double)>();
         monitor.WorkItemProgressChanged += (_, e) => progress.Add((e.WorkStatus, e.Progress));
@@ -57,7 +60,7 @@ public class MonitoringTests
 
         Assert.Equal(WorkStatus.Faulted, await Await(monitor));
         Assert.Equal([(WorkStatus.Executing, 0.3)], progress);
-        await client.Received(2).GetJobStatusAsync("j");
+        await client.Received(3).GetJobStatusAsync("j");
     }
 
     [Fact]
@@ -70,7 +73,9 @@ public class MonitoringTests
         using var stop = new CancellationTokenSource();
         monitor.BeginMonitorJob("j", stop.Token);
 
-        Assert.Equal(WorkStatus.None, await Await(monitor, 2));
+        var wait = monitor.AwaitJobTerminationAsync(new CancellationTokenSource(TimeSpan.FromSeconds(2)).Token);
+        Assert.False(wait.IsCompleted); // the caller's thread is not held while the job runs
+        Assert.Equal(WorkStatus.None, await wait);
         stop.Cancel();
     }
 

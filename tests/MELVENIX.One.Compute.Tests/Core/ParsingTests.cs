@@ -10,10 +10,12 @@ public class ParsingTests
     [Fact]
     public void CommandLineReadsAllForms()
     {
-        var line = new CommandLineParser(["-name", "value", "--long=x", "/slash:y", "-flag", "-quoted", "\"two words\"", "-name", "later", "-last"]);
+        var line = new CommandLineParser(["-name", "value", "--long=x", "/slash:y", "-flag", "-quoted", "\"two words\"", "-name", "later",
+            "-path", "C:\\data", "--url", "http://host:80/?a=b", "-last"]);
         Assert.Equal(new Dictionary<string, string>
         {
-            ["name"] = "value", ["long"] = "x", ["slash"] = "y", ["flag"] = "true", ["quoted"] = "two words", ["last"] = "true"
+            ["name"] = "value", ["long"] = "x", ["slash"] = "y", ["flag"] = "true", ["quoted"] = "two words",
+            ["path"] = "C:\\data", ["url"] = "http://host:80/?a=b", ["last"] = "true"
         }, line.Parameters);
     }
 
@@ -86,6 +88,8 @@ public class ParsingTests
 
         Assert.True(WorkspaceResource.CreateWorkspaceResourceUri("a/b").TryParse(out repository, out path));
         Assert.Equal(("", "a/b"), (repository, path));
+        Assert.True(WorkspaceResource.CreateWorkspaceResourceUri("my%20file.txt", "repo").TryParse(out repository, out path));
+        Assert.Equal(("repo", "my%20file.txt"), (repository, path));
     }
 
     [Theory]
@@ -108,7 +112,7 @@ public class ParsingTests
     public void WorkspaceResourceRefusesBadInput()
     {
         Assert.Throws<ArgumentException>(() => WorkspaceResource.CreateWorkspaceResourceUri("http://host/x"));
-        Assert.Throws<IndexOutOfRangeException>(() => new Uri("http://host/").Append(""));
+        Assert.Equal(new Uri("http://host/"), new Uri("http://host/").Append(""));
     }
 
     [Fact]
