@@ -13,7 +13,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.ConnectionResolver
         /// Initializes a new instance of the <see cref="GlobalStorageConnectionStringResolver"/> class.
         /// </summary>
         /// <param name="globalStorageConnectionString">The connection string.</param>
-        protected GlobalStorageConnectionStringResolver(string globalStorageConnectionString = null)
+        public GlobalStorageConnectionStringResolver(string globalStorageConnectionString = null)
         {
             // Overwrite the connection string if it is given as a constructor argument
             if (!string.IsNullOrEmpty(globalStorageConnectionString))

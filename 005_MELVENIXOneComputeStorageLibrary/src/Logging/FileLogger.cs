@@ -128,15 +128,17 @@ namespace MELVENIX.One.Compute.StorageLibrary.Logging
         {
             Console.WriteLine(logMessage);
 
-            // After disposal, messages still reach the console but not the file.
-            if (this.logWriter != null)
+            // After disposal, messages still reach the console but not the file; the writer is
+            // read once, so a Dispose on another thread cannot null it between check and lock.
+            var writer = this.logWriter;
+            if (writer != null)
             {
-                lock (this.logWriter)
+                lock (writer)
                 {
-                    this.logWriter.WriteLine(logMessage);
+                    this.logWriter?.WriteLine(logMessage);
                     // Flushing after every line keeps the file complete if the process ends
                     // without Dispose.
-                    this.logWriter.Flush();
+                    this.logWriter?.Flush();
                 }
             }
         }

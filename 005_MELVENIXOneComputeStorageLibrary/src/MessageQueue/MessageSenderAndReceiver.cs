@@ -20,7 +20,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.MessageQueue
     {
         private static readonly string LoggingSource = AssemblyHelper.LogSourceGenerator(typeof(MessageSenderAndReceiver));
 
-        private readonly Dictionary<string, object> messageQueues;
+        private readonly Dictionary<(string, Type), object> messageQueues;
         private readonly ILogger logger;
         private readonly bool createQueueIfNotExists;
         private IStorageServiceFactory storageServiceFactory;
@@ -36,7 +36,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.MessageQueue
             // Queues are never created on demand here; they must already exist.
             this.createQueueIfNotExists = false;
             this.logger = logger;
-            this.messageQueues = new Dictionary<string, object>();
+            this.messageQueues = new Dictionary<(string, Type), object>();
         }
 
         /// <summary>
@@ -65,11 +65,16 @@ namespace MELVENIX.One.Compute.StorageLibrary.MessageQueue
                 // Send queues are created per call and not cached, unlike the receiving queues in
                 // GetMessageQueue.
                 var queue = this.storageServiceFactory.CreateMessageQueue<T>(queueName, this.createQueueIfNotExists, false);
-                await queue.SendMessage(message);
-
-                if (queue is IDisposable disposableWriter)
+                try
                 {
-                    disposableWriter.Dispose();
+                    await queue.SendMessage(message);
+                }
+                finally
+                {
+                    if (queue is IDisposable disposableWriter)
+                    {
+                        disposableWriter.Dispose();
+                    }
                 }
             }
             catch (Exception ex)
@@ -175,18 +180,19 @@ namespace MELVENIX.One.Compute.StorageLibrary.MessageQueue
             var queueName = MessageQueueHelper.GetJobMessageQueueName(messageQueue, this.jobId);
 
             IMessageQueue<T> queue;
-            // A cached entry stored under another message type makes the as-cast yield null for
-            // this type.
-            if (this.messageQueues.TryGetValue(queueName, out var t))
+            // Entries are keyed by name and message type, so each type gets its own queue
+            // instance; the class is exported as a shared instance, so the cache is locked.
+            lock (this.messageQueues)
             {
-                queue = t as IMessageQueue<T>;
-            }
-            else
-            {
-                queue = this.storageServiceFactory.CreateMessageQueue<T>(queueName, this.createQueueIfNotExists, willReceiveMessages);
-                // The dictionary has no locking, although the class is exported as a shared
-                // instance.
-                this.messageQueues[queueName] = queue;
+                if (this.messageQueues.TryGetValue((queueName, typeof(T)), out var t))
+                {
+                    queue = t as IMessageQueue<T>;
+                }
+                else
+                {
+                    queue = this.storageServiceFactory.CreateMessageQueue<T>(queueName, this.createQueueIfNotExists, willReceiveMessages);
+                    this.messageQueues[(queueName, typeof(T))] = queue;
+                }
             }
 
             return queue;

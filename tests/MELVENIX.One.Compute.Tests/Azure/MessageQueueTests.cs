@@ -206,6 +206,21 @@ public class MessageQueueTests
     }
 
     [Fact]
+    public async Task ParallelReceiversShareOneQueue()
+    {
+        var factory = Substitute.For<IStorageServiceFactory>();
+        factory.CreateMessageQueue<Note>(Arg.Any<string>(), Arg.Any<bool>(), Arg.Any<bool>())
+            .Returns(_ => { Thread.Sleep(200); return Substitute.For<IMessageQueue<Note>>(); });
+        var handler = new MessageSenderAndReceiver(logger);
+        handler.SetStorageService(factory);
+        handler.SetJobId("j");
+
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(() => handler.GetMessageAsync<Note>("Work"))));
+
+        factory.ReceivedWithAnyArgs(1).CreateMessageQueue<Note>(default!);
+    }
+
+    [Fact]
     public async Task QueueNameOver58CharactersIsRefused()
     {
         var (handler, factory) = NewHandler(new string('a', 54));

@@ -96,14 +96,12 @@ public class SettingsTests
         Assert.Throws<FormatException>(() => SettingsHelper.FromEnvironment<FlowModelWorkerSettings>());
     });
 
-    private class GlobalResolver(string? connectionString = null) : GlobalStorageConnectionStringResolver(connectionString);
-
     [Theory]
     [InlineData("OneComputeStorageConnectionString", false)]
     [InlineData("GlobalStorageConnectionString", true)]
     public void ResolversPreferGivenStringThenReadVariable(string variable, bool global) => WithEnvironment([variable], () =>
     {
-        IStorageConnectionStringResolver Create(string? s) => global ? new GlobalResolver(s) : new StorageConnectionStringResolver(s);
+        IStorageConnectionStringResolver Create(string? s) => global ? new GlobalStorageConnectionStringResolver(s) : new StorageConnectionStringResolver(s);
         var fromVariable = Create(null);
 
         Assert.Null(fromVariable.ResolveStorageConnectionString());
