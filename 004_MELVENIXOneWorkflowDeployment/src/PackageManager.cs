@@ -84,7 +84,8 @@ namespace MELVENIX.One.Workflow.Deployment
 
         public async Task<IEnumerable<string>> ListApplicationVersions(string applicationId)
         {
-            return (await containerHelper.GetBlobHierarchyItemsAsync(GetApplicationReference(applicationId))).Select(v =>
+            // Only prefix items are versions; a plain blob beside them has no Prefix.
+            return (await containerHelper.GetBlobHierarchyItemsAsync(GetApplicationReference(applicationId))).Where(p => p.IsPrefix).Select(v =>
             {
                 var folders = v.Prefix.Split('/');
                 // For a prefix "win/x64/app/1.2.0/" the split ends with an empty item, so index

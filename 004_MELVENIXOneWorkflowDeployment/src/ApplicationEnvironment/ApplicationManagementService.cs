@@ -42,8 +42,9 @@ namespace MELVENIX.One.Workflow.Deployment.ApplicationEnvironment
         {
             if (packageManager == null) throw new InvalidOperationException("Auto-deployment is turned off. Unable to deploy application.");
             var updateInfo = await packageManager.GetApplicationUpdateInfo(applicationId);
-            // Returns silently when the newest version is already installed or none exists.
-            if (updateInfo == null) return;
+            // Returns silently when the asked version is already installed; with none asked, when
+            // the newest version is already installed or none exists.
+            if (versionId == null ? updateInfo == null : GetApplicationVersionInfo(applicationId, versionId) != null) return;
 
             // An explicit version id is downloaded from its own blob folder.
             var version = versionId ?? updateInfo.VersionId;

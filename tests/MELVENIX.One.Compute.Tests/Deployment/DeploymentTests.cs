@@ -159,10 +159,12 @@ public class ApplicationManagementServiceTests : IDisposable
     [InlineData(true, null)]
     [InlineData(false, null)]
     [InlineData(true, "1.0.0")]
-    public async Task DeployDownloadsAndUnpacksTheNewestOrGivenPackageThenTheSignatureCheckRefusesIt(bool withManifest, string? versionId)
+    [InlineData(true, "1.0.0", true)]
+    public async Task DeployDownloadsAndUnpacksTheNewestOrGivenPackageThenTheSignatureCheckRefusesIt(bool withManifest, string? versionId, bool newestInstalled = false)
     {
         repo.Upload("alpha", "1.0.0");
         repo.Upload("alpha", "1.1.0", withManifest);
+        if (newestInstalled) repo.Install("alpha", "1.1.0");
         var service = new ApplicationManagementService(AutoDeployment.Test, repo.Root);
         Exception? refusal = null;
         var (version, other) = versionId == null ? ("1.1.0", "1.0.0") : ("1.0.0", "1.1.0");
@@ -179,7 +181,7 @@ public class ApplicationManagementServiceTests : IDisposable
         Assert.DoesNotContain($"{other}/alpha.ocp", output);
         Assert.Contains($"The alpha/{version} package is invalid.", error);
         Assert.False(Directory.Exists(Path.Combine(repo.Root, "alpha", version)));
-        Assert.False(Directory.Exists(Path.Combine(repo.Root, "alpha", other)));
+        Assert.Equal(newestInstalled, Directory.Exists(Path.Combine(repo.Root, "alpha", other)));
     }
 
     [Fact]
