@@ -43,8 +43,7 @@ namespace MELVENIX.One.Compute.Core.DataTransfer
             }
             if (baseUri.IsBaseOf(uri))
             {
-                var relativeUri = baseUri.MakeRelativeUri(uri).ToString();
-                relativePath = relativeUri;
+                relativePath = baseUri.MakeRelativeUri(uri).ToString();
                 return true;
             }
 

@@ -76,7 +76,7 @@ public class JobMonitor : IJobMonitor
 				var jobInfoTask = platformClient.GetJobStatusAsync(jobId);
 				// Both requests start together; the work item result is awaited only once the job
 				// info is known.
-				var workItemInfosTask = ((IJobSchedulingClient)platformClient).GetWorkItemInfoAsync(jobId);
+				var workItemInfosTask = platformClient.GetWorkItemInfoAsync(jobId);
 				FlowModel.JobInfo? jobInfo = null;
 				try
 				{
@@ -99,22 +99,22 @@ public class JobMonitor : IJobMonitor
 
 				// A failed work item request is treated like a missing result and retried after
 				// the sleep.
-				IEnumerable<FlowModel.WorkItemInfo>? workUnitInfos = null;
+				IEnumerable<FlowModel.WorkItemInfo>? workItemInfos = null;
 				try
 				{
-					workUnitInfos = await workItemInfosTask;
+					workItemInfos = await workItemInfosTask;
 				}
 				catch (Exception)
 				{
 				}
 
-				if (workUnitInfos is null)
+				if (workItemInfos is null)
 				{
 					await Sleep();
 					continue;
 				}
 
-				ProcessWorkItemEvents(workUnitInfos);
+				ProcessWorkItemEvents(workItemInfos);
 				ProcessJobEvents(jobInfo);
 
 				// Stops after the terminal events have been raised, so subscribers always get the

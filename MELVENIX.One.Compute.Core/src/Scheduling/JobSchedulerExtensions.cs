@@ -14,8 +14,8 @@ public static class JobSchedulerExtensions
 	public static async Task<WorkStatus> SubmitJobAndWaitForTerminationAsync(this IJobScheduler jobScheduler, Job job, CancellationToken cancellationToken)
 	{
 		// Submits the job, then blocks until the monitor returned for it sees a terminal status.
-		var monitoredJob = await jobScheduler.SubmitJobAsync(job);
-		return await monitoredJob.AwaitJobTerminationAsync(cancellationToken);
+		var jobMonitor = await jobScheduler.SubmitJobAsync(job);
+		return await jobMonitor.AwaitJobTerminationAsync(cancellationToken);
 	}
 
 	public static async Task<WorkStatus> CancelJobAndWaitForTerminationAsync(this IJobScheduler jobScheduler, string jobId)
@@ -30,11 +30,11 @@ public static class JobSchedulerExtensions
 	{
 		// Returns when the job reaches a terminal status or the token is cancelled; the monitoring
 		// begun here is ended either way.
-		var monitoredJob = await jobScheduler.BeginMonitorJobAsync(jobId);
+		var jobMonitor = await jobScheduler.BeginMonitorJobAsync(jobId);
 		try
 		{
 			await jobScheduler.CancelJobAsync(jobId);
-			return await monitoredJob.AwaitJobTerminationAsync(cancellationToken);
+			return await jobMonitor.AwaitJobTerminationAsync(cancellationToken);
 		}
 		finally
 		{

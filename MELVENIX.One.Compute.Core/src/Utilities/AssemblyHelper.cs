@@ -22,9 +22,9 @@ public static class AssemblyHelper
 	/// <summary>
 	/// Gets the version and build number as string.
 	/// </summary>
-	public static string? GetVersionString(this Assembly a)
+	public static string? GetVersionString(this Assembly assembly)
 	{
-		return GetVersionString(a, "{0}.{1}.{2}");
+		return GetVersionString(assembly, "{0}.{1}.{2}");
 	}
 
 	/// <summary>
@@ -54,12 +54,12 @@ public static class AssemblyHelper
 	/// <summary>
 	/// Gets the version as string.
 	/// </summary>
-	private static string? GetVersionString(this Assembly a, string formatString)
+	private static string? GetVersionString(this Assembly assembly, string formatString)
 	{
-		if (a is null)
+		if (assembly is null)
 			return null;
 
-		var version = a.GetName().Version!;
+		var version = assembly.GetName().Version!;
 
 		return string.Format(CultureInfo.InvariantCulture, formatString, version.Major, version.Minor, version.Build, version.Revision);
 	}

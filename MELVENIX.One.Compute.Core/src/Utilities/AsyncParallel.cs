@@ -13,9 +13,9 @@ public static class AsyncParallel
 		await GetIterationNumbers(fromIncluded, toExcluded).ForEachAsync(action, degreeOfParallelism);
 	}
 
-	internal static IEnumerable<int> GetIterationNumbers(int i0, int i1)
+	internal static IEnumerable<int> GetIterationNumbers(int fromIncluded, int toExcluded)
 	{
 		// Lazy, so the numbers are produced only as ForEachAsync pulls them.
-		for (int i = i0; i < i1; i++) yield return i;
+		for (int i = fromIncluded; i < toExcluded; i++) yield return i;
 	}
 }

@@ -33,7 +33,7 @@ public static class DateHelper
 		if (dateTime == null) return null;
 		// The time of day is dropped before the Kind is set, e.g. 2021-03-05 14:30 becomes
 		// 2021-03-05 00:00 UTC.
-		return GetDateTimeDesignatedAsUtc(((DateTime)dateTime).Date);
+		return GetDateTimeDesignatedAsUtc(dateTime.Value.Date);
 	}
 
 	/// <summary>
@@ -74,8 +74,7 @@ public static class DateHelper
 	public static DateTime StartOfTheMonth(DateTime dateTime)
 	{
 		// The result has DateTimeKind.Unspecified whatever the Kind of the input.
-		var start = new DateTime(dateTime.Year, dateTime.Month, 1);
-		return start;
+		return new DateTime(dateTime.Year, dateTime.Month, 1);
 	}
 
 	/// <summary>
@@ -83,11 +82,9 @@ public static class DateHelper
 	/// </summary>
 	public static DateTime EndOfTheMonth(DateTime dateTime)
 	{
-		var end = StartOfTheMonth(dateTime);
-		end = end.AddMonths(1);
 		// One second before the next month starts, e.g. any day in February 2024 gives 2024-02-29
 		// 23:59:59; sub-second ticks in that last second are not included.
-		return end.AddSeconds(-1);
+		return StartOfTheMonth(dateTime).AddMonths(1).AddSeconds(-1);
 	}
 
 	/// <summary>
@@ -96,8 +93,7 @@ public static class DateHelper
 	public static string CurrentYearMonth(string monthYearFormat = MonthYearFormat)
 	{
 		// Uses the local date, not UTC, so near midnight the month can differ from the UTC month.
-		var current = DateTime.Today;
-		return current.ToString(monthYearFormat, CultureInfo.InvariantCulture);
+		return DateTime.Today.ToString(monthYearFormat, CultureInfo.InvariantCulture);
 	}
 
 	/// <summary>

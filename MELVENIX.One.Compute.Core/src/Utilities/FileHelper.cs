@@ -116,8 +116,7 @@ public static class FileHelper
 			using var fileStream = new FileStream(GetLongPathIfNeeded(path), FileMode.Open, FileAccess.Read);
 			using var md5 = MD5.Create();
 			// The MD5 hash is used here as a content checksum.
-			var retVal = md5.ComputeHash(fileStream);
-			return Convert.ToBase64String(retVal);
+			return Convert.ToBase64String(md5.ComputeHash(fileStream));
 		}
 		catch (Exception ex)
 		{
@@ -135,8 +134,7 @@ public static class FileHelper
 	{
 		try
 		{
-			var fi = new FileInfo(GetLongPathIfNeeded(path));
-			return fi.Length;
+			return new FileInfo(GetLongPathIfNeeded(path)).Length;
 		}
 		catch (Exception ex)
 		{

@@ -11,10 +11,10 @@ public static class SecurityHelper
 		if (string.IsNullOrEmpty(blobContainerUrl)) throw new ArgumentNullException(nameof(blobContainerUrl));
 
 		// data source is trusted, no risk for ReDoS
-		var r = new Regex(@"(\&sig=.{4}).*$");
+		var signatureRegex = new Regex(@"(\&sig=.{4}).*$");
 		// Keeps "&sig=" and the first four signature characters, then cuts everything after them,
 		// e.g. "...&sig=abcdXYZ&se=1" becomes "...&sig=abcd[redacted]".
-		blobContainerUrl = r.Replace(blobContainerUrl, "$1" + RedactedStringIndicator, 1);
+		blobContainerUrl = signatureRegex.Replace(blobContainerUrl, "$1" + RedactedStringIndicator, 1);
 
 		return blobContainerUrl;
 	}

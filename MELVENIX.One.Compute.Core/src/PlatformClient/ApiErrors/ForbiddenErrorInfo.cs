@@ -1,3 +1,5 @@
+using System.Net;
+
 namespace MELVENIX.One.Compute.Core.PlatformClient.ApiErrors;
 
 public class ForbiddenErrorInfo : ApiErrorInfo
@@ -6,7 +8,7 @@ public class ForbiddenErrorInfo : ApiErrorInfo
     /// Always HTTP 403; the reason says why access was refused.
     /// </summary>
     public ForbiddenErrorInfo(Reason declineReason, string? message = null)
-        : base(403, "Forbidden", message)
+        : base((int)HttpStatusCode.Forbidden, "Forbidden", message)
     {
         DeclineReason = declineReason;
     }

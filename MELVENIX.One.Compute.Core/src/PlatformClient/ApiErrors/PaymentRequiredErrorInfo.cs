@@ -1,3 +1,5 @@
+using System.Net;
+
 namespace MELVENIX.One.Compute.Core.PlatformClient.ApiErrors;
 
 public class PaymentRequiredErrorInfo : ApiErrorInfo
@@ -6,7 +8,7 @@ public class PaymentRequiredErrorInfo : ApiErrorInfo
     /// Always HTTP 402; the reason says why payment is required.
     /// </summary>
     public PaymentRequiredErrorInfo(Reason declineReason, string? message = null)
-        : base(402, "PaymentRequired", message)
+        : base((int)HttpStatusCode.PaymentRequired, "PaymentRequired", message)
     {
         DeclineReason = declineReason;
     }
