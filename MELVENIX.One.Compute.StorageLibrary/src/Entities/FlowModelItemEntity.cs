@@ -33,11 +33,10 @@ namespace MELVENIX.One.Compute.StorageLibrary.Entities
 
             // These settings must match the defaults in
             // StorageFlowModelService.DeserializeObjectFromJson so the content can be read back.
-            var serializationBinder = new MelvenixPrefixJsonSerializationBinder();
             var settings = new JsonSerializerSettings
             {
                 TypeNameHandling = TypeNameHandling.Objects,
-                SerializationBinder = serializationBinder,
+                SerializationBinder = new MelvenixPrefixJsonSerializationBinder(),
                 DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate,
             };
 
@@ -107,15 +106,12 @@ namespace MELVENIX.One.Compute.StorageLibrary.Entities
                 return string.Empty;
             }
 
-            string result;
             using (var memoryStream = new MemoryStream(this.WorkItemContent))
             using (var decompressor = new DeflateStream(memoryStream, CompressionMode.Decompress))
             using (var streamReader = new StreamReader(decompressor))
             {
-                result = streamReader.ReadToEnd();
+                return streamReader.ReadToEnd();
             }
-
-            return result;
         }
     }
 }

@@ -41,16 +41,15 @@ namespace MELVENIX.One.Compute.StorageLibrary.Entities
         /// <param name="state">The state of the work item.</param>
         /// <param name="progress">The progress of the work item.</param>
         /// <param name="message">The result message of the work item.</param>
-        /// <param name="groupId">The parent id of the work item.</param>
-        public WorkItemStatusEntity(string jobId, string taskId, int state, double progress, string message, string groupId)
+        /// <param name="parentId">The parent id of the work item.</param>
+        public WorkItemStatusEntity(string jobId, string taskId, int state, double progress, string message, string parentId)
         {
             this.JobId = jobId;
             this.TaskId = taskId;
             this.State = state;
             this.Progress = progress;
             this.Message = message;
-            // groupId is stored as ParentId.
-            this.ParentId = groupId;
+            this.ParentId = parentId;
         }
 
         /// <summary>

@@ -101,8 +101,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.MessageQueue
                 // Receiving queues are cached, so later Complete and Fail calls reach the same
                 // queue instance that returned the message.
                 var queue = this.GetMessageQueue<T>(messageQueue, true);
-                var message = await queue.GetMessage();
-                return message;
+                return await queue.GetMessage();
             }
             catch (Exception ex)
             {
@@ -184,9 +183,9 @@ namespace MELVENIX.One.Compute.StorageLibrary.MessageQueue
             // instance; the class is exported as a shared instance, so the cache is locked.
             lock (this.messageQueues)
             {
-                if (this.messageQueues.TryGetValue((queueName, typeof(T)), out var t))
+                if (this.messageQueues.TryGetValue((queueName, typeof(T)), out var cachedQueue))
                 {
-                    queue = t as IMessageQueue<T>;
+                    queue = cachedQueue as IMessageQueue<T>;
                 }
                 else
                 {

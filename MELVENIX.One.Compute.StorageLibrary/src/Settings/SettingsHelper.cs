@@ -83,20 +83,20 @@ namespace MELVENIX.One.Compute.StorageLibrary.Settings
                     var value = propertyInfo.GetValue(settings);
                     if (value != null)
                     {
-                        var v = value.ToString();
+                        var text = value.ToString();
                         // Quoting is forced when escapeValues is set, and otherwise only when the
                         // value holds a shell-sensitive character; values with only letters or
                         // digits stay bare.
-                        if (escapeValues || v.Contains(" ") || v.Contains(";") || v.Contains("&") || v.Contains("|") || v.Contains("<") || v.Contains(">") || v.Contains("(") || v.Contains(")"))
+                        if (escapeValues || text.Contains(" ") || text.Contains(";") || text.Contains("&") || text.Contains("|") || text.Contains("<") || text.Contains(">") || text.Contains("(") || text.Contains(")"))
                         {
                             // Inner double quotes are backslash-escaped before wrapping, so a
                             // value of say "a" b becomes "\"a\" b" inside the outer quotes.
-                            v = v.Replace("\"", "\\\"");
-                            value = "\"" + v + "\"";
+                            text = text.Replace("\"", "\\\"");
+                            value = "\"" + text + "\"";
                         }
                         else
                         {
-                            value = v;
+                            value = text;
                         }
 
                         // The attribute's VariableName wins over the property name, as in the loaders.
