@@ -276,7 +276,7 @@ public class BlobStorageFileTransferService : IFileTransferService
     {
         string logLine = $"{GetLogPrefix()}{message}";
 
-        System.Diagnostics.Trace.TraceInformation(logLine);
+        Trace.TraceInformation(logLine);
         if (this.logToConsole)
         {
             Console.WriteLine(logLine);
@@ -440,14 +440,14 @@ public class BlobStorageFileTransferService : IFileTransferService
                 Log(
                     $"Download retry #{singleTransferTry} of {MaxNumberOfUploadRetries} for single file '{sourceBlob.Uri.AbsolutePath}'");
 
-                for (int retrySingule = 1; retrySingule <= MaxNumberOfUploadRetries; retrySingule++)
+                for (int retrySingleIndex = 1; retrySingleIndex <= MaxNumberOfUploadRetries; retrySingleIndex++)
                 {
                     try
                     {
-                        if (retrySingule > 1)
+                        if (retrySingleIndex > 1)
                         {
                             Log(
-                                $"Download retry #{singleTransferTry}-{retrySingule} of {MaxNumberOfUploadRetries} for single file '{sourceBlob.Uri.AbsolutePath}', due to exception during the download retry.");
+                                $"Download retry #{singleTransferTry}-{retrySingleIndex} of {MaxNumberOfUploadRetries} for single file '{sourceBlob.Uri.AbsolutePath}', due to exception during the download retry.");
                         }
 
                         // The entry is removed before the download; if the download or validation
@@ -491,8 +491,8 @@ public class BlobStorageFileTransferService : IFileTransferService
 
             Log(
                 $"Failed to download single file '{sourceBlob.Uri.AbsolutePath}' -> '{destPath}' after {MaxNumberOfUploadRetries} tries.");
-            var failedE = new TransferEventArgs(sourceBlob, destPath);
-            InvokeThreadSafeEvent(null, failedE, FileFailed);
+            var failedEventArgs = new TransferEventArgs(sourceBlob, destPath);
+            InvokeThreadSafeEvent(null, failedEventArgs, FileFailed);
         }
 
         return GetFileTransferFileFailedResult();
@@ -669,8 +669,8 @@ public class BlobStorageFileTransferService : IFileTransferService
         {
             Log(
                 $"Failed to upload single file '{filePath}' -> '{blob.Uri.AbsolutePath}' after {MaxNumberOfUploadRetries} tries.");
-            var failedE = new TransferEventArgs(filePath, blob);
-            InvokeThreadSafeEvent(null, failedE, FileFailed);
+            var failedEventArgs = new TransferEventArgs(filePath, blob);
+            InvokeThreadSafeEvent(null, failedEventArgs, FileFailed);
         }
 
         return GetFileTransferFailedResult();

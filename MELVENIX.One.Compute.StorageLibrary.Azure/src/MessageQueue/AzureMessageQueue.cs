@@ -206,7 +206,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
                     CurrentMessages.Remove(message);
                 }
 
-                Task logger = Logger.LogErrorAsync(LoggingSource, exc.Message);
+                Task logTask = Logger.LogErrorAsync(LoggingSource, exc.Message);
                 // With no failure queue the payload is not copied anywhere, but the message is
                 // still deleted.
                 Task<Response<SendReceipt>> failedMessage = ErrorQueue?.SendMessageAsync(message.MessageText);
@@ -214,7 +214,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
 
                 // Logging, copying to the failure queue and deletion run at the same time; a null
                 // is returned so the caller treats a bad payload like an empty queue.
-                await Task.WhenAll(logger, failedMessage ?? Task.CompletedTask, removingMessage).ConfigureAwait(false);
+                await Task.WhenAll(logTask, failedMessage ?? Task.CompletedTask, removingMessage).ConfigureAwait(false);
                 return null;
             }
         }
@@ -252,7 +252,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
             Trace.WriteLine(error);
             // The log call is started here and awaited together with the failure-queue copy and
             // the delete below.
-            Task logger = Logger.LogErrorAsync(LoggingSource, error);
+            Task logTask = Logger.LogErrorAsync(LoggingSource, error);
 
             QueueMessage queueMessage = MessagesInProcess[jobMessage];
             lock (CurrentMessages)
@@ -265,7 +265,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
 
             Task<Response<SendReceipt>> failedMessage = ErrorQueue?.SendMessageAsync(queueMessage.MessageText);
             Task<Response> removingMessage = DeleteMessageAsync(queueMessage);
-            await Task.WhenAll(logger, failedMessage ?? Task.CompletedTask, removingMessage).ConfigureAwait(false);
+            await Task.WhenAll(logTask, failedMessage ?? Task.CompletedTask, removingMessage).ConfigureAwait(false);
             MessagesInProcess.TryRemove(jobMessage, out _);
         }
 
@@ -391,8 +391,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
 
         private static QueueClientOptions GetQueueClientOption()
         {
-            // The service version is given as a cast number instead of a named enum value.
-            QueueClientOptions queueClientOptions = new((QueueClientOptions.ServiceVersion)31);
+            QueueClientOptions queueClientOptions = new(QueueClientOptions.ServiceVersion.V2026_06_06);
             queueClientOptions.Retry.Delay = TimeSpan.FromSeconds(StorageOptions.DelaySeconds);
             queueClientOptions.Retry.MaxRetries = StorageOptions.MaxRetries;
             queueClientOptions.Retry.Mode = StorageOptions.Mode;
@@ -402,7 +401,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
 
         private static BlobClientOptions GetBlobClientOption()
         {
-            BlobClientOptions blobClientOptions = new ((BlobClientOptions.ServiceVersion)31);
+            BlobClientOptions blobClientOptions = new (BlobClientOptions.ServiceVersion.V2026_06_06);
             blobClientOptions.Retry.Delay = TimeSpan.FromSeconds(StorageOptions.DelaySeconds);
             blobClientOptions.Retry.MaxRetries = StorageOptions.MaxRetries;
             blobClientOptions.Retry.Mode = StorageOptions.Mode;

@@ -1,4 +1,3 @@
-using MELVENIX.One.Compute.Core.FlowModel;
 using MELVENIX.One.Compute.Core.JobProperties;
 using MELVENIX.One.Compute.StorageLibrary.Azure.Table;
 using System.Data.Services.Common;
@@ -97,13 +96,11 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableEntityAdapters
         {
             get
             {
-                // The cast to FlowModelObject reaches PropertiesContent through the base type,
-                // which WorkItemProperties must derive from.
-                return ((FlowModelObject)Poco).PropertiesContent;
+                return Poco.PropertiesContent;
             }
             set
             {
-                ((FlowModelObject)Poco).PropertiesContent = value;
+                Poco.PropertiesContent = value;
             }
         }
 

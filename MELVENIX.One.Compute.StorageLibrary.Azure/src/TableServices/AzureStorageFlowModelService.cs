@@ -133,9 +133,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
 
         private static FlowModelItemToAzureStorageTableEntityAdapter CreateEntityWrapper(T item)
         {
-            var tableModel = new FlowModelItemEntity(item);
-            var tableEntityWrapper = new FlowModelItemToAzureStorageTableEntityAdapter(tableModel);
-            return tableEntityWrapper;
+            return new FlowModelItemToAzureStorageTableEntityAdapter(new FlowModelItemEntity(item));
         }
 
         private void Initialize(string storageConnectionString, string tableName)

@@ -56,10 +56,10 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             {
                 // Only the traverse callback's second argument is stored, one entity per work
                 // item.
-                workItem.Traverse((_, ch) =>
+                workItem.Traverse((_, child) =>
                 {
-                    var wipEntity = new WorkItemPropertiesToAzureStorageTableEntityAdapter(new WorkItemProperties(ch));
-                    operation.AddOrUpdate(wipEntity);
+                    var workItemPropertiesEntity = new WorkItemPropertiesToAzureStorageTableEntityAdapter(new WorkItemProperties(child));
+                    operation.AddOrUpdate(workItemPropertiesEntity);
                 }, null);
 
                 // Nothing is written until this commit, so an exception inside the traversal
@@ -150,30 +150,30 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
         public async Task DeleteJobPropertiesAsync(string jobId)
         {
             // Both lookups start together so their reads overlap.
-            var jpResultTask = GetJobPropertiesEntityAsync(jobId);
-            var wipTask = GetWorkItemPropertyEntitiesAsync(jobId);
+            var jobPropertiesEntityTask = GetJobPropertiesEntityAsync(jobId);
+            var workItemPropertiesEntitiesTask = GetWorkItemPropertyEntitiesAsync(jobId);
 
-            var jpResult = await jpResultTask;
+            var jobPropertiesEntity = await jobPropertiesEntityTask;
 
             // A missing job entry is skipped, so work item properties are still removed for a job
             // whose entry is already gone.
-            if (jpResult is not null)
+            if (jobPropertiesEntity is not null)
             {
-                await jobPropertiesTable.DeleteAsync(jpResult);
+                await jobPropertiesTable.DeleteAsync(jobPropertiesEntity);
             }
 
-            var wipResult = await wipTask;
+            var workItemPropertiesEntities = await workItemPropertiesEntitiesTask;
 
             // All work item deletes go into one batched operation; with no work items the commit
             // has nothing to delete.
-            using var op = workItemPropertiesTable.BeginTransaction(10);
+            using var operation = workItemPropertiesTable.BeginTransaction(10);
 
-            foreach (var wipEntity in wipResult)
+            foreach (var workItemPropertiesEntity in workItemPropertiesEntities)
             {
-                op.Delete(wipEntity);
+                operation.Delete(workItemPropertiesEntity);
             }
 
-            await op.CommitAsync();
+            await operation.CommitAsync();
         }
 
         private async Task<JobPropertiesToAzureStorageTableEntityAdapter?> GetJobPropertiesEntityAsync(string jobId)

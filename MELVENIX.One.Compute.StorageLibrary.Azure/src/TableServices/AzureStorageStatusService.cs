@@ -59,18 +59,18 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             {
                 // Every (parent, child) pair from the work tree becomes one pending work item row
                 // in the same batch.
-                job.Work.Traverse((p, ch) =>
+                job.Work.Traverse((parent, child) =>
                 {
-                    var e = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, p, ch));
-                    operation.Add(e);
+                    var entity = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, parent, child));
+                    operation.Add(entity);
                 });
                 if (job.JobControllerWork != null)
                 {
-                    var jbw = job.JobControllerWork;
+                    var controllerWork = job.JobControllerWork;
                     // The controller work is passed as its own parent, so parent?.Id sets its
                     // ParentId to its own id.
-                    var jbwe = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, jbw, jbw));
-                    operation.Add(jbwe);
+                    var controllerWorkEntity = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, controllerWork, controllerWork));
+                    operation.Add(controllerWorkEntity);
                 }
                 // Work item rows are only written on commit; an exception before this point adds
                 // nothing to the work item table.
@@ -93,24 +93,24 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             using (var operation = workItemStatusAzureStorageTable.BeginTransaction())
             {
                 var newItemCount = 0;
-                job.Work.Traverse((p, ch) =>
+                job.Work.Traverse((parent, child) =>
                 {
                     // Traverse visits every (parent, child) pair, so the child id is what gets
                     // checked; items already stored for this job are skipped and keep their
                     // current state, progress and message.
-                    if (existingItems.ContainsKey(ch.Id)) return;
+                    if (existingItems.ContainsKey(child.Id)) return;
 
-                    var e = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, p, ch));
-                    operation.Add(e);
+                    var entity = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, parent, child));
+                    operation.Add(entity);
                     ++newItemCount;
                 });
                 // The controller item is only added when the job has one and it is not already
                 // stored.
                 if (job.JobControllerWork != null && !existingItems.ContainsKey(job.JobControllerWork.Id)) // Should never happen, but just in case
                 {
-                    var jbw = job.JobControllerWork;
-                    var jbwe = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, jbw, jbw));
-                    operation.Add(jbwe);
+                    var controllerWork = job.JobControllerWork;
+                    var controllerWorkEntity = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, controllerWork, controllerWork));
+                    operation.Add(controllerWorkEntity);
                     ++newItemCount;
                 }
 
@@ -133,20 +133,18 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
                 jobStatusAzureStorageTable.Delete(jobStatus);
             }
 
-            var q = workItemStatusAzureStorageTable.GetPartition(job.JobId);
-            var wis = workItemStatusAzureStorageTable.ExecuteQuery(q).ToList();
+            var query = workItemStatusAzureStorageTable.GetPartition(job.JobId);
+            var workItemEntities = workItemStatusAzureStorageTable.ExecuteQuery(query).ToList();
             // The delete is skipped when the job partition holds no rows.
-            if (!wis.Any()) return; // Nothing to delete
-            workItemStatusAzureStorageTable.Delete(wis);
+            if (!workItemEntities.Any()) return; // Nothing to delete
+            workItemStatusAzureStorageTable.Delete(workItemEntities);
         }
 
         public void UpdateWorkItemStatus(WorkItemInfo workItemInfo)
         {
-            string jobId = workItemInfo.JobId;
-            string itemId = workItemInfo.Id;
             AzureTableQuery<WorkItemStatusToAzureStorageTableEntityAdapter> query = AzureTableQuery<WorkItemStatusToAzureStorageTableEntityAdapter>
                         .Select()
-                        .Where(TableFilter.Partition(jobId).And(TableFilter.RowKey(itemId)));
+                        .Where(TableFilter.Partition(workItemInfo.JobId).And(TableFilter.RowKey(workItemInfo.Id)));
 
             // The query above is only built, not run, so checking here is still early enough to
             // stop before any table access.
@@ -161,10 +159,9 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             }
             else
             {
-                (WorkStatus state, double progress, string message) = (workItemInfo.Status, workItemInfo.Progress, workItemInfo.Message);
-                rec.State = (int)state;
-                rec.Progress = progress;
-                rec.Message = message;
+                rec.State = (int)workItemInfo.Status;
+                rec.Progress = workItemInfo.Progress;
+                rec.Message = workItemInfo.Message;
                 rec.TaskDuration = workItemInfo.WorkDuration;
             }
             // AddOrUpdate covers both branches: it inserts the new record or overwrites the
@@ -175,14 +172,14 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
         public void UpdateWorkItemStatus(IEnumerable<WorkItemInfo> workItemInfos)
         {
             if (workItemStatusAzureStorageTable == null) throw new InvalidOperationException("Not configured to perform work item status updates.");
-            var wis = workItemInfos.ToArray();
+            var workItemInfoArray = workItemInfos.ToArray();
             // Items are grouped by job because each transaction is scoped to one job partition; a
             // mixed batch becomes one query and one commit per distinct job id.
-            foreach (var jobId in wis.Select(wi => wi.JobId).Distinct()) // We expect just one
+            foreach (var jobId in workItemInfoArray.Select(wi => wi.JobId).Distinct()) // We expect just one
             {
                 // This is a lazy filter over the array; it is enumerated exactly once, inside the
                 // transaction below.
-                IEnumerable<WorkItemInfo> jobItems = wis.Where(wi => wi.JobId == jobId);
+                IEnumerable<WorkItemInfo> jobItems = workItemInfoArray.Where(wi => wi.JobId == jobId);
                 var tableQuery = AzureTableQuery<WorkItemStatusToAzureStorageTableEntityAdapter>.Select()
                         .Where(TableFilter.Partition(jobId));
                 var tableQueryResult = workItemStatusAzureStorageTable.ExecuteQuery(tableQuery);
@@ -191,22 +188,22 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
                 var itemsById = tableQueryResult.ToDictionary(t => t.TaskId);
                 using (var operation = workItemStatusAzureStorageTable.BeginTransaction())
                 {
-                    foreach (var p in jobItems)
+                    foreach (var workItemInfo in jobItems)
                     {
                         // An item with no stored record is inserted with a clone of its info; an
                         // item that has a record only gets its state, progress, message and
                         // duration overwritten.
-                        WorkItemStatusToAzureStorageTableEntityAdapter rec = itemsById.TryGetValue(p.Id, out var statusRec) ? statusRec : null;
+                        WorkItemStatusToAzureStorageTableEntityAdapter rec = itemsById.TryGetValue(workItemInfo.Id, out var statusRec) ? statusRec : null;
                         if (rec == null)
                         {
-                            rec = new WorkItemStatusToAzureStorageTableEntityAdapter(new WorkItemStatusEntity(p.Clone()));
+                            rec = new WorkItemStatusToAzureStorageTableEntityAdapter(new WorkItemStatusEntity(workItemInfo.Clone()));
                         }
                         else
                         {
-                            rec.State = (int)p.Status;
-                            rec.Progress = p.Progress;
-                            rec.Message = p.Message;
-                            rec.TaskDuration = p.WorkDuration;
+                            rec.State = (int)workItemInfo.Status;
+                            rec.Progress = workItemInfo.Progress;
+                            rec.Message = workItemInfo.Message;
+                            rec.TaskDuration = workItemInfo.WorkDuration;
                         }
                         operation.AddOrUpdate(rec);
                     }
@@ -317,8 +314,8 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             using var operation = workItemStatusAzureStorageTable.BeginTransaction();
             work.Traverse((parent, child) =>
             {
-                var e = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, parent, child));
-                operation.Add(e);
+                var entity = new WorkItemStatusToAzureStorageTableEntityAdapter(CreateWorkItemStatusEntity(job, parent, child));
+                operation.Add(entity);
             });
             operation.Commit();
         }
@@ -333,18 +330,12 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
         }
 
         /// <summary>
-        /// Every new work item starts in state 0 with progress 0.0 and the message "Pending"; with
-        /// no parent, it falls back to the child's own ParentId.
+        /// Every new work item starts in state None with progress 0.0 and the message "Pending";
+        /// with no parent, it falls back to the child's own ParentId.
         /// </summary>
         static WorkItemStatusEntity CreateWorkItemStatusEntity(Job job, IFlowModelItem parent, IFlowModelItem child)
         {
-            string jobId = job.JobId;
-            string workId = child.Id;
-            int state = 0;
-            var progress = 0.0;
-            var message = "Pending";
-            string parentId = parent?.Id ?? child.ParentId;
-            return new WorkItemStatusEntity(jobId, workId, state, progress, message, parentId);
+            return new WorkItemStatusEntity(job.JobId, child.Id, (int)WorkStatus.None, 0.0, "Pending", parent?.Id ?? child.ParentId);
         }
 
         /// <summary>
@@ -365,8 +356,8 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             // With no user id the filter is on row key alone, which scans every user partition;
             // the first matching job is returned, so job ids are expected to be unique across
             // users.
-            var pf = userId == null ? TableFilter.RowKey(jobId) : TableFilter.Partition(userId).And(TableFilter.RowKey(jobId));
-            var jobsQuery = jobStatusAzureStorageTable.Select().Where(pf);
+            var filter = userId == null ? TableFilter.RowKey(jobId) : TableFilter.Partition(userId).And(TableFilter.RowKey(jobId));
+            var jobsQuery = jobStatusAzureStorageTable.Select().Where(filter);
             return jobStatusAzureStorageTable.ExecuteQuery(jobsQuery).FirstOrDefault();
         }
     }
