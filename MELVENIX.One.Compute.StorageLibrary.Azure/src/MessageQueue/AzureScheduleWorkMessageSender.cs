@@ -5,6 +5,7 @@ using MELVENIX.One.Compute.StorageLibrary.Azure.Account;
 using MELVENIX.One.Compute.StorageLibrary.Azure.Table;
 using MELVENIX.One.Compute.StorageLibrary.Azure.TableEntityAdapters;
 using MELVENIX.One.Compute.StorageLibrary.Entities;
+using MELVENIX.One.Compute.StorageLibrary.Table;
 
 namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
 {
@@ -16,7 +17,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.MessageQueue
             : base(connectionString, logger)
         {
             workToScheduleTable =
-                new AzureStorageTableHelper<ScheduleWorkToAzureStorageTableEntityAdapter>("worktoschedule",
+                new AzureStorageTableHelper<ScheduleWorkToAzureStorageTableEntityAdapter>(TableConstants.WorkToScheduleTable,
                     new AccountInfo(connectionString));
         }
 

@@ -3,6 +3,7 @@ using MELVENIX.One.Compute.StorageLibrary.Azure.Entities;
 using MELVENIX.One.Compute.StorageLibrary.Azure.Table;
 using MELVENIX.One.Compute.StorageLibrary.Entities;
 using MELVENIX.One.Compute.StorageLibrary.Services;
+using MELVENIX.One.Compute.StorageLibrary.Table;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -19,7 +20,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
         public AzureStorageAccountCreditBalanceService(string storageConnectionString)
         {
             var storageAccount = new AccountInfo(storageConnectionString);
-            this.accountCreditBalanceTable = new AzureStorageTableHelper<AccountCreditBalanceEntity>("AccountCreditBalance", storageAccount);
+            this.accountCreditBalanceTable = new AzureStorageTableHelper<AccountCreditBalanceEntity>(TableConstants.AccountCreditBalanceTable, storageAccount);
         }
 
         public IAccountCreditBalanceEntity GetItem(string accountId)

@@ -3,6 +3,7 @@ using MELVENIX.One.Compute.StorageLibrary.Azure.Entities;
 using MELVENIX.One.Compute.StorageLibrary.Azure.Table;
 using MELVENIX.One.Compute.StorageLibrary.Entities;
 using MELVENIX.One.Compute.StorageLibrary.Services;
+using MELVENIX.One.Compute.StorageLibrary.Table;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -19,7 +20,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
         public AzureStorageAccountLimitsService(string storageConnectionString)
         {
             var storageAccount = new AccountInfo(storageConnectionString);
-            this.accountLimitsTable = new AzureStorageTableHelper<AccountLimitsEntity>("AccountLimits", storageAccount);
+            this.accountLimitsTable = new AzureStorageTableHelper<AccountLimitsEntity>(TableConstants.AccountLimitsTable, storageAccount);
         }
 
         public IAccountLimitsEntity GetItem(string accountId)

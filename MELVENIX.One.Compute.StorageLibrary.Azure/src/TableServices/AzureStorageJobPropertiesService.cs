@@ -28,8 +28,8 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
 
         public AzureStorageJobPropertiesService(AccountInfo globalAccountInfo, AccountInfo localAccountInfo)
         {
-            jobPropertiesTable = new AzureStorageTableHelper<JobPropertiesToAzureStorageTableEntityAdapter>("jobproperties", globalAccountInfo);
-            workItemPropertiesTable = new AzureStorageTableHelper<WorkItemPropertiesToAzureStorageTableEntityAdapter>("workitemproperties", localAccountInfo);
+            jobPropertiesTable = new AzureStorageTableHelper<JobPropertiesToAzureStorageTableEntityAdapter>(TableConstants.JobPropertiesTable, globalAccountInfo);
+            workItemPropertiesTable = new AzureStorageTableHelper<WorkItemPropertiesToAzureStorageTableEntityAdapter>(TableConstants.WorkItemPropertiesTable, localAccountInfo);
         }
 
         ///<inheritdoc />

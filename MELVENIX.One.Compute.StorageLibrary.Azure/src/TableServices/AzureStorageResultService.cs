@@ -1,4 +1,5 @@
 using MELVENIX.One.Compute.Core.FlowModel;
+using MELVENIX.One.Compute.StorageLibrary.Table;
 using Newtonsoft.Json.Serialization;
 
 namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
@@ -7,7 +8,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
     public class AzureStorageResultService : AzureStorageFlowModelService<Result>
     {
         ///<inheritdoc cref="AzureStorageFlowModelService{T}(string, string, ISerializationBinder)"/>
-        public AzureStorageResultService(string storageConnectionString, ISerializationBinder? serializationBinder = null) : base(storageConnectionString, "workitemresults", serializationBinder)
+        public AzureStorageResultService(string storageConnectionString, ISerializationBinder? serializationBinder = null) : base(storageConnectionString, TableConstants.WorkItemResultsTable, serializationBinder)
         {
         }
     }

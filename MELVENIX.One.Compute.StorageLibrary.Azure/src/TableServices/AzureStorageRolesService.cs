@@ -6,6 +6,7 @@ using MELVENIX.One.Compute.StorageLibrary.Azure.Table;
 using MELVENIX.One.Compute.StorageLibrary.Azure.Utilities;
 using MELVENIX.One.Compute.StorageLibrary.Entities;
 using MELVENIX.One.Compute.StorageLibrary.Services;
+using MELVENIX.One.Compute.StorageLibrary.Table;
 
 namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
 {
@@ -22,7 +23,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
         {
             var accountInfo = new AccountInfo(storageConnectionString);
             // Role assignments are partitioned by the escaped user id.
-            rolesTable = new AzureStorageTableHelper<RoleEntity>("Roles", accountInfo);
+            rolesTable = new AzureStorageTableHelper<RoleEntity>(TableConstants.RolesTable, accountInfo);
         }
 
         /// <inheritdoc />

@@ -8,6 +8,7 @@ using MELVENIX.One.Compute.StorageLibrary.Azure.Table;
 using MELVENIX.One.Compute.StorageLibrary.Azure.TableEntityAdapters;
 using MELVENIX.One.Compute.StorageLibrary.Entities;
 using MELVENIX.One.Compute.StorageLibrary.Services;
+using MELVENIX.One.Compute.StorageLibrary.Table;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,13 +33,13 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             if (jobStatusAccount != null)
             {
                 this.jobStatusAccount = jobStatusAccount;
-                jobStatusAzureStorageTable = new AzureStorageTableHelper<JobStatusToAzureStorageTableEntityAdapter>("JobStatus", jobStatusAccount);
+                jobStatusAzureStorageTable = new AzureStorageTableHelper<JobStatusToAzureStorageTableEntityAdapter>(TableConstants.JobStatusInfoTable, jobStatusAccount);
             }
             
             if (workItemStatusAccount != null) 
             {
                 this.workItemStatusAccount = workItemStatusAccount;
-                workItemStatusAzureStorageTable = new AzureStorageTableHelper<WorkItemStatusToAzureStorageTableEntityAdapter>("WorkItemStatus", workItemStatusAccount);
+                workItemStatusAzureStorageTable = new AzureStorageTableHelper<WorkItemStatusToAzureStorageTableEntityAdapter>(TableConstants.TaskStatusInfoTable, workItemStatusAccount);
             }
         }
 

@@ -3,6 +3,7 @@ using MELVENIX.One.Compute.StorageLibrary.Azure.Entities;
 using MELVENIX.One.Compute.StorageLibrary.Azure.Table;
 using MELVENIX.One.Compute.StorageLibrary.Entities;
 using MELVENIX.One.Compute.StorageLibrary.Services;
+using MELVENIX.One.Compute.StorageLibrary.Table;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -30,7 +31,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             // The table name "User" is fixed here; every instance of this service reads and writes
             // the same table in the given account.
             var accountInfo = new AccountInfo(storageConnectionString);
-            userTable = new AzureStorageTableHelper<UserEntity>("User", accountInfo);
+            userTable = new AzureStorageTableHelper<UserEntity>(TableConstants.UserTable, accountInfo);
         }
 
         /// <summary>

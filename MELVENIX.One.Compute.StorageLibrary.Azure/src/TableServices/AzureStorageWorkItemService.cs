@@ -1,4 +1,5 @@
 using MELVENIX.One.Compute.Core.FlowModel;
+using MELVENIX.One.Compute.StorageLibrary.Table;
 using Newtonsoft.Json.Serialization;
 
 namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
@@ -14,7 +15,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
         /// <param name="storageConnectionString">Storage account keys to use for storing job and task info.</param>
         /// <param name="serializationBinder">Serializer to use, when serializing the flow model.</param>
         public AzureStorageWorkItemService(string storageConnectionString, ISerializationBinder serializationBinder = null) : 
-            base(storageConnectionString, "workitems", serializationBinder)
+            base(storageConnectionString, TableConstants.WorkItemsTable, serializationBinder)
         {
         }
     }

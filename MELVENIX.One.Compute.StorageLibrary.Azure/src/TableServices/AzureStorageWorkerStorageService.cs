@@ -4,6 +4,7 @@ using MELVENIX.One.Compute.StorageLibrary.Azure.Table;
 using MELVENIX.One.Compute.StorageLibrary.Azure.Utilities;
 using MELVENIX.One.Compute.StorageLibrary.Entities;
 using MELVENIX.One.Compute.StorageLibrary.Services;
+using MELVENIX.One.Compute.StorageLibrary.Table;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -38,7 +39,7 @@ namespace MELVENIX.One.Compute.StorageLibrary.Azure.TableServices
             this.StorageConnectionString = storageConnectionString;
             var accountInfo = new AccountInfo(storageConnectionString);
             // The table name "WorkerStorage" is fixed; all instances share one table per account.
-            workerStorageTable = new AzureStorageTableHelper<WorkerStorageEntity>("WorkerStorage", accountInfo);
+            workerStorageTable = new AzureStorageTableHelper<WorkerStorageEntity>(TableConstants.WorkerStorageTable, accountInfo);
         }
 
         /// <summary>
