@@ -85,7 +85,7 @@ namespace MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment
                         // The folder holding the manifest becomes the app's location, so
                         // ExecutablePath is taken as relative to it.
                         var manifestDirectory = Path.GetDirectoryName(file) ?? string.Empty;
-                        ExecutableTypes exeType = manifest.ExecutableType switch
+                        ExecutableTypes executableType = manifest.ExecutableType switch
                         {
                             ApplicationManifest.ExecutableTypes.OneComputeApplication => ExecutableTypes.OneComputeApplication,
                             ApplicationManifest.ExecutableTypes.Application => ExecutableTypes.Application,
@@ -99,7 +99,7 @@ namespace MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment
                             manifest.VersionId!,
                             PathUtility.NormalizePath(manifestDirectory),
                             manifest.ExecutablePath!,
-                            exeType
+                            executableType
                         );
 
                         applicationList.Add(applicationVersionInfo);
@@ -149,7 +149,7 @@ namespace MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment
 
 
                 ApplicationVersionInfo? maxApp = null;
-                Version? minVersion = null;
+                Version? maxVersion = null;
                 foreach (var app in apps)
                 {
                     // Versions that fail Version.TryParse are ignored, so an app that has only
@@ -157,9 +157,9 @@ namespace MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment
                     // first version found is kept.
                     if (Version.TryParse(app.VersionId, out Version? appVersion))
                     {
-                        if (minVersion == null || appVersion > minVersion)
+                        if (maxVersion == null || appVersion > maxVersion)
                         {
-                            minVersion = appVersion;
+                            maxVersion = appVersion;
                             maxApp = app;
                         }
                     }
