@@ -12,7 +12,7 @@ namespace MELVENIX.One.Workflow.Deployment
     {
         public void LogError(string source, string message)
         {
-            System.Console.WriteLine($"ERROR: {message}");
+            Console.WriteLine($"ERROR: {message}");
         }
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace MELVENIX.One.Workflow.Deployment
 
         public void LogInformation(string source, string message)
         {
-            System.Console.WriteLine($"INFO: {message}");
+            Console.WriteLine($"INFO: {message}");
         }
 
         public Task LogInformationAsync(string source, string message)
@@ -38,7 +38,7 @@ namespace MELVENIX.One.Workflow.Deployment
 
         public void LogWarning(string source, string message)
         {
-            System.Console.WriteLine($"WARN: {message}");
+            Console.WriteLine($"WARN: {message}");
         }
 
         public Task LogWarningAsync(string source, string message)

@@ -1,4 +1,5 @@
 using MELVENIX.One.Compute.ApplicationManagement.ApplicationEnvironment;
+using MELVENIX.One.Compute.Core.ApplicationInfo;
 using MELVENIX.One.Compute.Core.FlowModel.DataTransfer;
 using MELVENIX.One.Compute.Core.ServiceContracts;
 using MELVENIX.One.Compute.Core.Worker;
@@ -12,6 +13,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 
@@ -59,11 +61,11 @@ namespace MELVENIX.One.Workflow.Deployment
         /// </summary>
         public string GetCurrentPlatform()
         {
-            var os = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) ? "win" :
-                            System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Linux) ? "linux" :
+            var os = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "win" :
+                            RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "linux" :
                             "unsupported-os";
 
-            var architecture = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString().ToLower();
+            var architecture = RuntimeInformation.OSArchitecture.ToString().ToLower();
 
             return $"{os}/{architecture}";
         }
@@ -100,7 +102,7 @@ namespace MELVENIX.One.Workflow.Deployment
             // no update.
             var latestVersion = (await ListApplicationVersions(applicationId)).Select(v => new Version(v)).Max();
             if (latestVersion == null) return false;
-            var localVersion = localApplicationEnvironment.GetApplicationVersionInfo(applicationId, latestVersion?.ToString());
+            var localVersion = localApplicationEnvironment.GetApplicationVersionInfo(applicationId, latestVersion.ToString());
             // True only when the newest repository version is not installed locally.
             return localVersion == null;
         }
@@ -109,7 +111,7 @@ namespace MELVENIX.One.Workflow.Deployment
         /// Returns null when the repository has no versions or the newest is already installed;
         /// otherwise describes the newest version and its blob folder.
         /// </summary>
-        public async Task<Compute.Core.ApplicationInfo.ApplicationVersionInfo> GetApplicationUpdateInfo(string applicationId)
+        public async Task<ApplicationVersionInfo> GetApplicationUpdateInfo(string applicationId)
         {
             var latestVersion = (await ListApplicationVersions(applicationId)).Select(v => new Version(v)).Max();
             if (latestVersion == null) return null;
@@ -117,7 +119,7 @@ namespace MELVENIX.One.Workflow.Deployment
 
             var versionId = latestVersion.ToString();
             var deploymentPath = $"{GetApplicationReference(applicationId)}/{versionId}";
-            return new Compute.Core.ApplicationInfo.ApplicationVersionInfo(applicationId, versionId, deploymentPath);
+            return new ApplicationVersionInfo(applicationId, versionId, deploymentPath);
         }
 
         /// <summary>
@@ -127,7 +129,7 @@ namespace MELVENIX.One.Workflow.Deployment
         /// </summary>
         public async Task DeployApplication(string applicationId, string versionId, string deploymentPath)
         {
-            var transferManager = new BlobStorageFileTransferService();
+            var fileTransferService = new BlobStorageFileTransferService();
             var destinationDirectory = Path.Combine(ApplicationDeploymentRootDirectory, applicationId, versionId);
             var fileTransferSpecification = new FileTransferSpecification()
             {
@@ -138,12 +140,11 @@ namespace MELVENIX.One.Workflow.Deployment
                 },
                 DestinationSpecification = new FileSystemDirectorySpecification()
                 {
-                    
-                    Directory = Path.Combine(ApplicationDeploymentRootDirectory, applicationId, versionId)
+                    Directory = destinationDirectory
                 },
                 SelectedFiles = new[] { $"{deploymentPath}/*.ocp" }
             };
-            await transferManager.DownloadFilesAsync(new[] { fileTransferSpecification });
+            await fileTransferService.DownloadFilesAsync(new[] { fileTransferSpecification });
 
             // Extract files
             ExtractFiles(destinationDirectory);
